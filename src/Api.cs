@@ -53,7 +53,8 @@ internal sealed class Api : IDisposable {
     bool signedIn;
 
     internal Api() {
-        sites = Sites;
+        // ALDALIX_API, when set, replaces the mirror list with its addresses, separated by spaces.
+        sites = Environment.GetEnvironmentVariable("ALDALIX_API") is { Length: > 0 } mirrors ? Array.ConvertAll(mirrors.Split(new[] { ' ', ';' }, StringSplitOptions.RemoveEmptyEntries), x => new Uri(x)) : Sites;
         var handler = Handler();
         handler.UseCookies = true;
         handler.CookieContainer = cookies;

@@ -51,6 +51,26 @@ internal sealed class Customers : View {
     internal Profile Selected;
     internal Delivery Continue;
 
+    internal Customers(Api api, Window owner) : base(api, "Customers") {
+        W.Owner = owner;
+        directory = V<System.Windows.Controls.ListBox>("Directory");
+        rows = V<DataGrid>("Rows");
+        orders = V<ComboBox>("Orders");
+        all = new Profile[0];
+        Desk.Columns(rows, "时间", "Time", "168", "商品规格", "Name", "12", "数量", "Count", "73", "扫码地点", "Place", "7");
+        rows.SizeChanged += Layout;
+        W.Loaded += Page;
+        W.Closed += Close;
+        F("Query").TextChanged += Filter;
+        directory.SelectionChanged += Select;
+        orders.SelectionChanged += SelectReceipt;
+        B("Add").Click += Add;
+        B("Refresh").Click += Refresh;
+        B("Receive").Click += Choose;
+        B("Resume").Click += Resume;
+        B("Export").Click += Export;
+    }
+
     internal Csv Report() {
         return Csv.Ledger(2, rows.Items.OfType<Desk.Entry>(), movements.Select(x => x.Raw));
     }

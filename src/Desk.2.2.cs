@@ -21,7 +21,7 @@ namespace Aldalix
 {
     sealed partial class Desk : View
     {
-        async Task<string[]> BatchDialog()
+        async Task<string[]> SelectCodes()
         {
             var content = new StackPanel();
             var window = Dialog("批量扫码", content, 590);

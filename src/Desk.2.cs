@@ -39,6 +39,8 @@ sealed partial class Desk : View {
  /// </summary>
  internal sealed class Entry {
   internal object Row;
+  internal Entry() { }
+  internal Entry(object row) { Row = row; }
   internal Entry[] Parts;
   internal string GroupKey;
   internal int Position;
@@ -220,54 +222,6 @@ sealed partial class Desk : View {
   }
   if (UpdateWindow.Run(W)) { leaving = true; W.Close(); } else Arm();
  }
- /// <summary>
- /// The trace tab opens the Trace dialog, and every other tab opens Adjust for the selected row. A
- /// true again leads to a full reload at the end.
- /// </summary>
- async void jv(object param0, RoutedEventArgs param1) {
-  var again = false;
-  var row = grid.SelectedItem as Entry;
-  if (tab == 3) {
-   var found = Rows(grid.Items);
-   // Because && binds before ||, a row matches on an equal non-empty batch number or on an equal
-   // scan id. A non-part row shared by more than one listed row is dropped, so the dialog gets no
-   // single row.
-   if (row != null && !row.IsPart && found.Count(x => x.Batch.Length > 0 && x.Batch == row.Batch || x.ScanId == row.ScanId) > 1) row = null;
-   var dialog = new Trace(row == null ? null : row.CustomerId, found.Select(x => x.Raw).ToArray(), row == null ? null : row.Raw);
-   dialog.ShowDialog();
-   // After a search or a void, logs are reloaded under Busy. A single match is chosen directly,
-   // several are sought in the grid, and a void clears the selection.
-   if (dialog.Found || dialog.Voided) {
-    Busy(true);
-    try {
-     await Logs();
-     traceMatches = dialog.Found ? Find().ToArray() : new Entry[0];
-     again = dialog.Found;
-     Draw();
-     if (dialog.Found && traceMatches.Length == 1) await Choose(traceMatches[0]);
-     else if (dialog.Found) { Seek(grid, traceMatches.Length); Arm(); }
-     else { grid.SelectedItem = null; Arm(); }
-    } catch (Exception failure) {
-     // Failures that J.Deleted accepts trigger a Reload. Others re-arm and show the issue text.
-     if (J.Deleted(failure)) await Reload(false); else { Arm(); Notice("查询失败：" + J.Issue(failure)); }
-    } finally {
-     Busy(false);
-    }
-   } else again = dialog.Edited;
-  } else {
-   again = new Adjust(row).ShowDialog() == true;
-  }
-  // Selection and traceMatches are cleared before the reload so it starts without stale matches.
-  if (again) { again = false; grid.SelectedItem = null; traceMatches = null; await Reload(true); }
-  Arm();
- }
- /// <summary>
- /// A non-blank paste of at most 1024 characters skips the normal paste and goes straight to Send.
- /// Blank or longer text pastes normally, and any exception is swallowed.
- /// </summary>
- async void jw(object s, DataObjectPastingEventArgs e) {
-  try { var text = (string) e.DataObject.GetData(DataFormats.UnicodeText); if (!string.IsNullOrWhiteSpace(text) && text.Length <= 1024) { e.CancelCommand(); await Send(text); } } catch { }
- }
  void jx(object param0, RoutedEventArgs param1) { Mode("in"); }
  void jy(object param0, RoutedEventArgs param1) { Mode("out"); }
  void jz(object param0, RoutedEventArgs param1) { Mode("check"); }
@@ -311,10 +265,6 @@ sealed partial class Desk : View {
   // Details is enabled only for a single, non-batch row.
   var row = grid.SelectedItem as Entry; B("Details").IsEnabled = row != null && !row.IsBatch;
  }
- /// <summary>
- /// Double-click refreshes the tab only when the grid has rows and the desk is not busy.
- /// </summary>
- async void ko(object s, MouseButtonEventArgs e) { if (!Busy() && Rows(grid.Items).Count > 0) await Navigate(tab); }
  async void kp(object param0, RoutedEventArgs param1) { await Navigate(tab); }
  /// <summary>
  /// Bundles desk and api so these handlers can reach the desk's fields and start dialogs.

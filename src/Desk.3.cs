@@ -73,6 +73,18 @@ namespace Aldalix
             await Details();
         }
 
+        /// <summary>
+        /// Opens the customer archive. Resuming an open receipt continues it; choosing a customer
+        /// starts a new receipt for them.
+        /// </summary>
+        void ShowCustomers()
+        {
+            var archive = new Customers(api, W);
+            if (archive.W.ShowDialog() != true) { Arm(); return; }
+            if (archive.Continue != null) ContinueReceipt(archive.Selected.Id, archive.Selected.Name, archive.Continue.Id, archive.Continue.Time);
+            else if (archive.Selected != null) NewReceipt(archive.Selected.Id, archive.Selected.Name);
+        }
+
         async void NewReceipt(string id, string name)
         {
             await FromArchive(id, name, InboundOrder.NewId(), "");
@@ -162,7 +174,7 @@ namespace Aldalix
             SetReceipt(order);
         }
 
-        async void Navigate(int index)
+        async Task Navigate(int index)
         {
             if (Busy()) return;
             // Each navigation takes a new revision number and passes it to LoadLedger.
@@ -181,7 +193,7 @@ namespace Aldalix
                 Arm();
                 return;
             }
-            await LoadLedger(current);
+            await Load(current);
         }
 
         async void Drain()

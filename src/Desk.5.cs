@@ -71,7 +71,91 @@ namespace Aldalix
             }
             catch (Exception e) { if (id == revision) { T("Summary").Text = e.Message; T("ServerState").Text = "未能同步"; T("EmptyLedger").Text = "请刷新重试"; } }
         }
-        internal async Task Single()
+        /// <summary>
+        /// The inventory tab lists only codes still in stock; the other tabs list every row.
+        /// </summary>
+        bool Listed(Entry entry)
+        {
+            return tab != 1 || entry.Stock > 0;
+        }
+        /// <summary>
+        /// Row buttons of the trace grid. Their DataContext is the row's Entry: TraceExpand shows
+        /// on batches, TraceDetails on single rows and TraceEdit where the row may be edited.
+        /// </summary>
+        const string TraceButtons = "<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml'>" +
+            "<StackPanel Orientation='Horizontal'><StackPanel.Resources><BooleanToVisibilityConverter x:Key='Shown'/></StackPanel.Resources>" +
+            "<Button Name='TraceExpand' Content='{Binding ActionText}' ToolTip='{Binding BatchTip}' Visibility='{Binding IsBatch, Converter={StaticResource Shown}}' Margin='0,0,6,0'/>" +
+            "<Button Name='TraceDetails' Content='详情' Margin='0,0,6,0'><Button.Style><Style TargetType='Button'><Style.Triggers>" +
+            "<DataTrigger Binding='{Binding IsBatch}' Value='True'><Setter Property='Visibility' Value='Collapsed'/></DataTrigger></Style.Triggers></Style></Button.Style></Button>" +
+            "<Button Name='TraceEdit' Content='更正' Visibility='{Binding CanEdit, Converter={StaticResource Shown}}'/></StackPanel></DataTemplate>";
+        void TraceColumns()
+        {
+            Columns(grid, "时间", "ShortTime", "150", "操作", "Direction", "86", "商品规格", "TraceProduct", "10", "数量", "TraceCount", "72", "登记", "Status", "110", "订单号", "Order", "5", "扫码地点", "Place", "6");
+            grid.Columns.Add(new DataGridTemplateColumn { Header = "", Width = new DataGridLength(176), CellTemplate = (DataTemplate)System.Windows.Markup.XamlReader.Parse(TraceButtons) });
+        }
+        /// <summary>
+        /// Scans that share a non-empty batch number become one batch Entry, whose Parts keep the
+        /// server's order and are numbered from 1; a batch opens when expanded holds its key. Only
+        /// managers may edit, and only single rows.
+        /// </summary>
+        void BuildTraceGroups()
+        {
+            var batches = entries.Where(e => e.Batch.Length > 0).ToLookup(e => e.Batch);
+            var rows = new System.Collections.Generic.List<Entry>();
+            var seen = new System.Collections.Generic.HashSet<string>();
+            foreach (var entry in entries)
+            {
+                entry.CanEdit = canManage;
+                var parts = batches[entry.Batch].ToArray();
+                if (parts.Length < 2) { rows.Add(entry); continue; }
+                if (!seen.Add(entry.Batch)) continue;
+                for (var i = 0; i < parts.Length; i++) { parts[i].IsPart = true; parts[i].Position = i + 1; }
+                rows.Add(new Entry(entry.Row) { Parts = parts, GroupKey = entry.Batch, Open = expanded.Contains(entry.Batch) });
+            }
+            entries = rows.ToArray();
+        }
+        void ToggleTrace(Entry entry)
+        {
+            if (!expanded.Remove(entry.GroupKey)) expanded.Add(entry.GroupKey);
+            entry.Open = expanded.Contains(entry.GroupKey);
+            Filter();
+        }
+        /// <summary>
+        /// Lists the loaded rows that hold the filter text in any shown column: a batch stays when
+        /// one of its parts matches, and an open batch is followed by its matching parts. The stats
+        /// count every matching scan, and so does traceMatches, which the trace tab exports. After
+        /// an edit, the edited scan is selected again.
+        /// </summary>
+        void Filter()
+        {
+            if (entries == null) return;
+            var query = F("Filter").Text.Trim();
+            Func<Entry, bool> match = e => query.Length == 0 || new[] { e.Name, e.Time, e.Order, e.CustomerName, e.Place }
+                .Any(text => text.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0);
+            var rows = new System.Collections.Generic.List<Entry>();
+            var scans = new System.Collections.Generic.List<Entry>();
+            foreach (var entry in entries)
+            {
+                var hits = (entry.IsBatch ? entry.Parts : new[] { entry }).Where(match).ToArray();
+                if (hits.Length == 0) continue;
+                rows.Add(entry);
+                scans.AddRange(hits);
+                if (entry.IsBatch && entry.Open) rows.AddRange(hits);
+            }
+            grid.ItemsSource = rows;
+            long[] stats = tab == 1 ? new long[] { scans.Select(e => e.Name).Distinct().Count(), scans.Select(e => e.Raw).Distinct().Count(), scans.Sum(e => e.Stock) }
+                : tab == 2 ? new long[] { scans.Count, scans.Where(e => e.Direction == "入库").Sum(e => e.Count), scans.Where(e => e.Direction == "出库").Sum(e => e.Count) }
+                : new long[] { scans.Count, scans.Select(e => e.Raw).Distinct().Count(), scans.Count(e => e.Direction == "退货核验") };
+            for (var i = 0; i < 3; i++) T("Stat" + i).Text = stats[i].ToString();
+            T("Summary").Text = (query.Length == 0 ? "共 " : "筛选出 ") + scans.Count + " 条";
+            T("EmptyLedger").Text = query.Length == 0 ? "暂无记录" : "没有符合筛选的记录";
+            Show("EmptyLedger", rows.Count == 0);
+            traceMatches = tab == 3 ? scans.ToArray() : new Entry[0];
+            var edited = rows.FirstOrDefault(e => editedScan.Length > 0 && !e.IsBatch && e.ScanId == editedScan);
+            if (edited != null) { grid.SelectedItem = edited; grid.ScrollIntoView(edited); }
+            editedScan = "";
+        }
+        internal async Task Details()
         {
             var entry = grid.SelectedItem as Entry;
             // Batch rows are refused just like an empty selection.
@@ -82,7 +166,7 @@ namespace Aldalix
         /// No grid entry is passed. Arm runs in finally, so it is called even when SingleRecord
         /// throws.
         /// </summary>
-        internal async Task Judge(Outcome outcome)
+        internal async Task Evidence(Outcome outcome)
         {
             try
             {

@@ -1,6 +1,6 @@
 /*
  * Shows one scanned code's product, stock, scan history and check result in a modal dialog, and
- * routes the trace-row buttons in the trace tab. ShowRecordDetails serves two callers: a fresh
+ * routes the trace-row buttons in the trace tab. SingleRecord serves two callers: a fresh
  * scan, which passes an Outcome, and a selected grid row, which passes null. It looks the code up
  * through the API before building the dialog. If the view's revision or selection changed while it
  * waited, it drops the result. The dialog offers check export, AI review and a picture change,
@@ -24,7 +24,7 @@ namespace Aldalix
 {
     sealed partial class Desk : View
     {
-        async Task ShowRecordDetails(Entry entry, string raw, Outcome outcome)
+        async Task SingleRecord(string raw, Entry entry, Outcome outcome = null)
         {
             // A non-null outcome means the call comes from a scan. A null outcome means it comes
             // from a grid row, and the later checks and labels branch on this.
@@ -116,40 +116,13 @@ namespace Aldalix
                 var actions = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
                 upload = ButtonOf("更换本账号商品图片", false);
                 var close = ButtonOf("关闭", true);
+                var state = new OutcomeWindow { desk = this, scanResult = scanResult, outcome = outcome, window = window, photo = photo, name = name, rows = rows, upload = upload };
                 // Export appears only for check results with a non-negative Stock.
                 if (scanResult && outcome.Mode == J.Dir("check") && outcome.Stock >= 0)
                 {
                     var export = ButtonOf("导出核验", false); export.Name = "ExportReturn";
                     export.ToolTip = "保存核验结果与对应流水，支持 Excel 和 CSV";
-                    export.Click += async delegate
-                    {
-                        // Cancelling the format choice ends the export before any report is built.
-                        if (Choose(
-                            new[] { new Choice(window, "表格文件", "Excel", "保存为 XLSX 表格，适合直接查看、筛选和打印"), new Choice(window, "文本文件", "CSV", "保存为 CSV，适合外部系统导入") },
-                            "选择导出格式", "核验记录将保存为所选格式", false, 0, window) == null) return;
-                        // The report source is "stock" on tab 1 and "movements" on the other tabs.
-                        var report = await ReviewReport.Check(api, tab == 1 ? "stock" : "movements");
-                        // Stops silently if no report came back, or if the view stopped being
-                        // ready during the await.
-                        if (report == null || !ready) return;
-                        var dialog = new Microsoft.Win32.SaveFileDialog { FileName = "索码核验记录", DefaultExt = ".csv", Filter = "CSV 文件|*.csv|Excel 表格|*.xlsx" };
-                        if (dialog.ShowDialog(window) != true) return;
-                        try
-                        {
-                            // The chosen name is passed through Loose.AvailablePath before
-                            // anything is written.
-                            var path = Loose.AvailablePath(dialog.FileName);
-                            var extension = Path.GetExtension(path).ToLowerInvariant();
-                            // CSV output copies the report file unchanged, and .xlsx converts it.
-                            // Any other extension throws a message that the catch below shows as a
-                            // notice.
-                            if (extension == ".csv") File.Copy(report.Path, path);
-                            else if (extension == ".xlsx") ReviewReport.FromCsv(report.Path, path);
-                            else throw new SafeMessage("请选择 CSV 或 Excel 表格格式");
-                            Notice("核验记录已导出 " + report.Count + " 笔为 " + Path.GetFileName(path), true);
-                        }
-                        catch (Exception failure) { Notice(failure.Message); }
-                    };
+                    export.Click += state.Export;
                     actions.Children.Add(export);
                 }
                 // AI review is offered only to accounts with canManage, under the same check-mode
@@ -157,8 +130,8 @@ namespace Aldalix
                 if (canManage && scanResult && outcome.Mode == J.Dir("check") && outcome.Stock >= 0)
                 {
                     var review = ButtonOf("AI 复核", false); review.Name = "ReturnReview";
-                    var request = AiDialog.ReturnRequest(outcome.Raw, outcome.Order);
-                    review.Click += delegate { AiDialog.Ask(W, request, name); window.Close(); };
+                    state.request = AiDialog.ReturnRequest(outcome.Raw, outcome.Order);
+                    review.Click += state.Assist;
                     actions.Children.Add(review);
                 }
                 // The upload button is shown only when a name exists and the lookup succeeded. Its
@@ -166,21 +139,9 @@ namespace Aldalix
                 if (name.Length != 0 && item != null) actions.Children.Add(upload);
                 actions.Children.Add(close);
                 content.Children.Add(actions);
-                // The changed flag records that the user picked a new picture. It keeps the slower
-                // initial load below from replacing the photo reference afterwards.
-                close.Click += delegate { window.Close(); }; close.IsCancel = true; var changed = false;
-                window.Loaded += async delegate { var loaded = await move.NativePicture(name, photo); if (!changed && loaded != null) photo = loaded; };
-                upload.Click += async delegate
-                {
-                    // Clears the shared picture roster before each selection.
-                    ProductPicture.Roster.Clear();
-                    await move.SelectPicture(name, delegate (ProductPicture.Photo picture)
-                    {
-                        changed = true;
-                        // A picked picture is drawn only while the dialog is still loaded.
-                        if (window.IsLoaded) move.NativePicture(picture, photo);
-                    });
-                };
+                close.Click += state.Close; close.IsCancel = true;
+                window.Loaded += state.LoadPhoto;
+                upload.Click += state.Upload;
                 // Blocks until the dialog closes. Failures anywhere above are reported only if the
                 // view is still on the same revision.
                 window.ShowDialog();

@@ -17,7 +17,7 @@ using System.Windows.Threading;
 namespace Aldalix {
 	// 出入库扫码：一次接收一到一百个码
 	internal sealed partial class Desk : View {
-		private async Task Batch(string[] input, string source, BatchPhoto.Anchor[] anchors) { // 一次成功一组；失败整组停下
+		private async Task OpenBatch(string[] input, string source, BatchPhoto.Anchor[] anchors) { // 一次成功一组；失败整组停下
 			// Returns silently, with no notice, when a batch is already running, the queue is not
 			// empty, or the customer requirement fails.
 			if (running || queue.Count != 0 || tab != 0 || !ready || leaving || SelectingCustomer || !RequireCustomer()) return;
@@ -98,6 +98,12 @@ namespace Aldalix {
 						if (selection != null) { req["id"] = Guid.NewGuid().ToString("N"); req["labelName"] = selection; }
 						else confirm = true;
 					}
+					// The blank labels of this batch take one product, chosen on the first blank
+					// code; its name goes back to the server as labelName.
+					async Task<string> SelectLabels(Window owner) {
+						Choice choice = await Ask(new Ticket(firstBlank, mode, order, false, batchReceipt), null, "", false, labelCount, owner);
+						return choice == null ? null : choice.Name;
+					}
 				} catch (Exception e) {
 					if (ready) Notice(tipped ? "结果待核对，请先查看出入库流水。" : e.Message);
 				}
@@ -108,6 +114,38 @@ namespace Aldalix {
 				T("ServerState").Text = serverState;
 				Arm();
 			}
+		}
+		/// <summary>
+		/// One status a code, read from the reply row at the same position: a row for another code
+		/// reads "changed", and in check mode a match without an order reads "noorder", as Scan
+		/// judges a single code.
+		/// </summary>
+		private string[] BatchStatuses(object[] rows, string[] codes, string order) {
+			return rows.Select((row, i) => {
+				string status = J.Text(row, "raw") != codes[i] ? "changed" : J.Text(row, "status");
+				return mode == "check" && status == "matched" && order.Length == 0 ? "noorder" : status;
+			}).ToArray();
+		}
+		/// <summary>
+		/// Each code of a finished batch becomes an Outcome that is counted, listed and shown, as
+		/// Drain does for one scan.
+		/// </summary>
+		private void RecordBatch(object[] rows, string[] codes, string[] statuses, string order) {
+			for (int i = 0; i < codes.Length; i++) {
+				object row = rows[i], previous = J.Get(row, "previousScan");
+				var outcome = new Outcome {
+					Raw = codes[i], Order = order, SaleOrder = order, Mode = J.Dir(mode), Name = J.Text(row, "name"),
+					OK = Good(statuses[i]) || statuses[i] == "noorder", Risk = statuses[i] == "noorder" ? "noorder" : "",
+					Quantity = statuses[i] == "recorded" ? 1 : 0, Result = GroupStatus(statuses[i]),
+					Stock = J.Get(row, "stock") == null ? -1 : J.Num(row, "stock"),
+					Time = J.Text(row, "time").Length == 0 ? "—" : J.Time(J.Text(row, "time")),
+					Previous = previous == null ? "尚无上次扫码" : J.Time(J.Text(previous, "time")),
+					Place = previous == null ? "—" : J.Place(previous)
+				};
+				CountOutcome(outcome);
+				Present(outcome);
+			}
+			Count();
 		}
 	}
 }

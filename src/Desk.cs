@@ -59,7 +59,7 @@ namespace Aldalix {
         bool processingBatch;
         internal int Waiting { get { return queue.Count; } }
         readonly Scan scan;
-        readonly string[] pages = { "ScanPage", "SearchPage", "RecordsPage" };
+        readonly string[] pages = { "ScanTab", "InventoryTab", "HistoryTab", "TraceTab" };
         readonly string[] modes = { "in", "out", "check" };
         readonly TextBox gun;
         readonly DataGrid log;
@@ -81,7 +81,7 @@ namespace Aldalix {
         /// queue has been drained.
         /// </summary>
         bool running, leaving, ready;
-        object[] catalog = new object[0];
+        object[] catalog;
         Entry[] entries = new Entry[0];
         internal Entry[] traceMatches = new Entry[0];
         /// <summary>
@@ -93,6 +93,38 @@ namespace Aldalix {
         string chosenSource = "";
         BatchPhoto.Anchor[] positions = new BatchPhoto.Anchor[0];
 
+        /// <summary>
+        /// Joins the desk to its view: the login reply gives the account and its rights, the scan
+        /// box is masked, and every handler of the partials goes on the control it serves. The
+        /// desk starts ready on the scan tab in inbound mode.
+        /// </summary>
+        internal Desk(Api api, object user) : base(api, "Desk") {
+            account = J.Text(user, "account");
+            canManage = J.Flag(user, "admin") || J.Flag(user, "manager");
+            gun = F("Gun"); log = V<DataGrid>("Recent"); grid = V<DataGrid>("Ledger");
+            MaskInput(gun);
+            Columns(log, "时间", "When", "166", "商品规格", "Name", "3", "操作", "Mode", "86", "结果", "Result", "2", "库存", "Stock", "90");
+            scan = new Scan(api) { Choose = Choose, Retry = Retry };
+            TrayControl = new Tray(W, B("ToTray"), delegate { return !Busy(); });
+            var actions = new Actions { desk = this, api = api };
+            for (int i = 0; i < pages.Length; i++) B(pages[i]).Click += new TabAction { owner = actions, n = i }.Open;
+            B("CustomersTab").Click += js; B("LabelsTab").Click += actions.OpenLabels; B("TeamTab").Click += actions.OpenTeam;
+            B("Integration").Click += actions.OpenErpGuide; B("AiTab").Click += actions.OpenAi;
+            B("LogOut").Click += actions.LogOut; B("SelectCustomer").Click += actions.ChooseCustomer;
+            B("Update").Click += jt; B("LedgerUpdate").Click += ju;
+            B("in").Click += jx; B("out").Click += jy; B("check").Click += jz; V<CheckBox>("Auto").Click += ka;
+            B("Submit").Click += kc; B("Batch").Click += delegate { OpenGun(); };
+            B("Evidence").Click += delegate { ShowEvidence(); }; B("FinishReceipt").Click += delegate { FinishReceipt(); };
+            log.MouseDoubleClick += jm; B("RecentEvidence").Click += jn;
+            gun.PreviewKeyDown += kd; gun.TextChanged += ke; gun.GotKeyboardFocus += kf; gun.LostKeyboardFocus += kg;
+            DataObject.AddPastingHandler(gun, Pasting);
+            F("Order").TextChanged += ki; F("Order").KeyDown += kj; F("Filter").TextChanged += kk;
+            B("Refresh").Click += kl; B("Retry").Click += kp; B("Export").Click += km; B("Details").Click += delegate { OpenDetails(); };
+            grid.SelectionChanged += kn; grid.MouseDoubleClick += PageClick; grid.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(TraceClick));
+            W.SizeChanged += jl; W.Closing += jo; W.Closed += jp; W.Activated += jq; W.StateChanged += jr; W.Loaded += kb; W.PreviewKeyDown += kh;
+            ready = true;
+            Mode("in");
+        }
         /// <summary>
         /// parts comes in triples of header, binding path and width. A width from 1 to 19, or any
         /// negative width, becomes a star width. For example, ("名称","Name","3") gives a 3* column
@@ -143,6 +175,45 @@ namespace Aldalix {
         /// Looks the brush up in application resources. FindResource throws if the key is missing.
         /// </summary>
         internal static Brush Tone(string key) { return (Brush)Application.Current.FindResource(key); }
+        /// <summary>
+        /// A modal dialog owned by the desk window, sized to its content and scrolling when the
+        /// content is taller than the work area. Callers may set another owner.
+        /// </summary>
+        internal Window Dialog(string title, UIElement content, int width) {
+            return new Window {
+                Title = title, Owner = W, Width = Math.Min(width, SystemParameters.WorkArea.Width), SizeToContent = SizeToContent.Height,
+                MaxHeight = SystemParameters.WorkArea.Height, ResizeMode = ResizeMode.NoResize, ShowInTaskbar = false,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner, FontFamily = W.FontFamily, FontSize = 14,
+                Background = Tone("Surface"), Foreground = Tone("Ink"), UseLayoutRounding = true,
+                Content = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = new Border { Padding = new Thickness(24, 20, 24, 20), Child = content } }
+            };
+        }
+        internal static TextBlock Label(string text, int size, bool bold) {
+            return new TextBlock { Text = text, FontSize = size, FontWeight = bold ? FontWeights.DemiBold : FontWeights.Normal, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 6) };
+        }
+        internal static TextBlock Note(string text, string colour, int size, bool bold = false) {
+            var note = Label(text, size, bold); note.Foreground = Color(colour); note.Margin = new Thickness(0); return note;
+        }
+        internal static Button ButtonOf(string text, bool primary) {
+            var button = new Button { Content = text, MinHeight = 36, Padding = new Thickness(14, 6, 14, 6), Margin = new Thickness(8, 0, 0, 0) };
+            if (primary) button.Style = (Style)Application.Current.FindResource("Primary");
+            return button;
+        }
+        /// <summary>
+        /// One code a line: each line is trimmed, blank lines are dropped and repeats are kept, so
+        /// callers can count them.
+        /// </summary>
+        internal static string[] Split(string text) {
+            return (text ?? "").Split(new[] { '\r', '\n' }).Select(line => line.Trim()).Where(line => line.Length > 0).ToArray();
+        }
+        /// <summary>
+        /// Walks up from node, through the visual tree and through the logical tree for content
+        /// elements such as a Run, and returns the first T or null.
+        /// </summary>
+        internal static T TraceParent<T>(DependencyObject node) where T : DependencyObject {
+            while (node != null && !(node is T)) node = node is Visual ? VisualTreeHelper.GetParent(node) : LogicalTreeHelper.GetParent(node);
+            return node as T;
+        }
         /// <summary>
         /// Hides the typed text, selection and caret, and blocks copy, cut and drag-drop through
         /// the handlers, the command previews and the menu. The replacement context menu offers
@@ -198,14 +269,6 @@ namespace Aldalix {
             if(gun.Text.Length == 0) return true;
             T("ServerState").Text = "请先提交或清空扫码框"; Arm(); return false;
         }
-        internal async void StartIntake(string id, string name) {
-            if(!CanChangeCustomer()) return;
-            // Picking the customer of the open receipt resumes that receipt instead of creating a
-            // new one. Otherwise empty receipt id and time are passed to ChangeReceipt.
-            if(Receipt != null && Receipt.CustomerId == id){ ResumeIntake(id, name, Receipt.ReceiptId, Receipt.ReceiptTime); return; }
-            if(!ChooseReceipt(name)) return;
-            await ChangeReceipt(id, "", "", false);
-        }
         internal async void ResumeIntake(string id, string name, string receiptId, string receiptTime) {
             if(!CanChangeCustomer()) return;
             // Set here as well so that the time spent in ChooseReceipt already counts as busy.
@@ -213,23 +276,6 @@ namespace Aldalix {
             try { await FromArchive(id, name, receiptId, receiptTime); }
             catch(Exception ex) { T("ServerState").Text = ex.Message; GunHint(); Arm(); }
             finally { SelectingCustomer = false; }
-        }
-        async Task FromArchive(string id, string name, string receiptId, string receiptTime) {
-            if(!ChooseReceipt(name)) return;
-            await ChangeReceipt(id, receiptId, receiptTime, false);
-        }
-        async Task ChangeReceipt(string customerId, string receiptId, string receiptTime, bool finish) {
-            // The receipt buttons are disabled for the duration of the server call. The finally
-            // block re-enables them according to the mode and whether a receipt now exists.
-            SelectingCustomer = true; B("NewReceipt").IsEnabled = B("SelectCustomer").IsEnabled = B("FinishReceipt").IsEnabled = false;
-            try {
-                // On failure the error goes to the status line and Receipt keeps its previous
-                // value.
-                var batch = await J.WithRetry(delegate { return client.Next(scan.uid, customerId, receiptId, receiptTime, finish); }, 1);
-                SetReceipt(batch.Receipt);
-                if(batch.Finished && Receipt != null) T("ServerState").Text = "已结束本单  ·  可在「入库档案」查看送货记录";
-            } catch(Exception ex) { T("ServerState").Text = ex.Message; GunHint(); Arm(); }
-            finally { SelectingCustomer = false; B("NewReceipt").IsEnabled = B("SelectCustomer").IsEnabled = mode == "in"; B("FinishReceipt").IsEnabled = !NeedsCustomer; }
         }
         void SetReceipt(InboundOrder next) {
             // Rows and the skip count reset only when the receipt id changes or either side is
@@ -278,16 +324,6 @@ namespace Aldalix {
             V<CheckBox>("Auto").Content = "自动" + J.Dir(mode); T("RecentHint").Text = (index == 0 ? "本单" : "") + "最近 100 条  ·  双击查看流水";
             Guidance(); Count(); Arm();
         }
-        async void Navigate(int index) {
-            // Busy is checked first, and choosing the current tab only re-arms focus. Tab 1 runs a
-            // search and tab 2 loads the ledger list (id 0).
-            if(Busy()) return; if(index == tab){ Arm(); return; } tab = index;
-            for(int i=0;i<pages.Length;i++) Show(pages[i], i == index);
-            for(int i=0;i<tabs.Count;i++){ if(i == index) tabs[i].Style = (Style)FindResource("Segment"); else tabs[i].ClearValue(Button.StyleProperty); }
-            if(index == 1) await Find();
-            if(index == 2) await LoadLedger(0);
-            Arm();
-        }
         void Count() {
             T("SuccessTitle").Text = mode == "check" ? "原单一致" : "已" + J.Dir(mode);
             T("SkipTitle").Text = mode == "check" ? "需复核" : "跳过";
@@ -313,43 +349,7 @@ namespace Aldalix {
             // is shown as a notice and the scan is dropped.
             try { queue.Enqueue(new Ticket(raw, mode, F("Order").Text, V<CheckBox>("Auto").IsChecked==true, Receipt)); }
             catch(ArgumentException ex) { gun.Clear(); Notice(ex.Message); Arm(); return; }
-            gun.Clear(); Arm(); Count(); Pump();
-        }
-        async void Pump() {
-            // Pump is async void, so scans can call it again while it is awaiting. The running
-            // guard sends those calls straight back, and the active loop picks up the new tickets
-            // itself.
-            if(running) return; running = true;
-            try {
-                while(queue.Count > 0) {
-                    var current = queue.Dequeue(); T("ServerState").Text = "正在处理…"; Count();
-                    Outcome r = null;
-                    // Repeats until a result arrives. Yes in the retry dialog loops again, and No
-                    // counts a skip and abandons this ticket.
-                    for(int left=3; r == null; left--) { try { r = await J.WithRetry(delegate { return client.Execute(current); }, 3); } catch(Exception ex) { if(Retry(ex.Message, true)) continue; skipped++; break; } }
-                    if(r == null) { Count(); continue; }
-                    r.Raw = current.Raw; CountOutcome(r);
-                    if(r.Result == "保存结果未取得" && !Retry(r.Result, true)) { Present(r); T("ServerState").Text = "已跳过，可查看服务器流水"; Count(); continue; }
-                    // An ambiguous-product result opens the picker, but only on the scan tab. The
-                    // "已经有" text tells the picker that the code is a duplicate.
-                    if(r.Result.StartsWith("请选择商品，您有") && tab == 0) {
-                        var picked = await Choose(current, r.Data, r.Order, r.Result.Contains("已经有"));
-                        // QueueSkipped is the number of following tickets the picker asked to
-                        // drop. A value larger than the queue, or no choice at all, skips the
-                        // current item instead.
-                        if(picked == null || picked.QueueSkipped > queue.Count) { Present(r); T("ServerState").Text = "已跳过重复商品"; Count(); continue; }
-                        // Inbound adds the dropped tickets to skipped without showing them. Other
-                        // modes dequeue each dropped ticket and present it as a skipped duplicate.
-                        if(mode == "in") skipped += picked.QueueSkipped; else for(int n=0;n<picked.QueueSkipped;n++) Present(new Outcome { Raw = queue.Dequeue().Raw, Result = "已跳过重复商品", Place = Place() });
-                        // A confirmed choice binds the picked product code to this scan. Otherwise
-                        // the original ticket is sent again.
-                        try { r = picked.Confirmed ? await J.WithRetry(delegate { return client.Binding(picked.Choice.Code, current.Mode, current.Order, current.Raw, current.Receipt); }, 3) : await client.Execute(current); }
-                        catch(Exception ex) { r = new Outcome { OK = false, Result = "保存结果未取得", Name = "待核对", Time = "稍后登记", SaleOrder = current.Order }; skipped++; if(!Retry(ex.Message, true)) { Present(r); T("ServerState").Text = "已跳过，可查看服务器流水"; Count(); continue; } }
-                        r.Raw = current.Raw; CountOutcome(r);
-                    }
-                    Present(r); Count();
-                }
-            } finally { running = false; if(leaving) Close(); else Arm(); }
+            gun.Clear(); Arm(); Count(); Drain();
         }
         void CountOutcome(Outcome result) {
             // For example, an inbound clear outcome with Quantity 12 adds 12 to received, while a
@@ -401,58 +401,6 @@ namespace Aldalix {
             try { var image = await Picture(name); if(request != paint) return; V<Image>("Photo").Source = image; Show("PhotoHint", image == null); T("PhotoHint").Text = image == null ? "暂未关联图片" : "商品图片"; }
             catch { if(request == paint) { T("PhotoHint").Text = "图片读取失败"; Show("PhotoHint", true); } }
         }
-        async Task<BitmapImage> Picture(string name) {
-            // An empty name, or an empty byte array from the server, yields no image.
-            if(name.Length == 0) return null;
-            var bytes = await J.WithRetry(delegate { return client.Image(name); });
-            if(bytes.Length == 0) return null;
-            // OnLoad reads the whole stream during EndInit, and Freeze lets the finished image be
-            // used from any thread.
-            var image = new BitmapImage(); image.BeginInit(); image.CacheOption = BitmapCacheOption.OnLoad; image.StreamSource = new System.IO.MemoryStream(bytes); image.EndInit(); image.Freeze(); return image;
-        }
-        Task<Choice> Choose(Ticket ticket, object data, string current, bool duplicate) { return PickProduct(ticket, data, current, duplicate, 0, W); }
-        /// <summary>
-        /// If the picker throws, the item is counted as skipped and shown as unsaved, and null is
-        /// returned so Pump skips it.
-        /// </summary>
-        async Task<Choice> PickProduct(Ticket ticket, object data, string current, bool duplicate, int batchCount, Window owner) { try { return await PendingStock.Pick(owner, raw => client.Codes(raw), ticket, data, current, duplicate, batchCount); } catch(Exception ex) { skipped++; Outcome lost = new Outcome { OK=false, Result="无法确认商品，未保存", SaleOrder=ticket.Order }; lost.Raw=ticket.Raw; Present(lost); T("ServerState").Text="无法确认商品，未保存"; Count(); Notice(ex.Message); return null; } }
-        async Task LoadLedger(int id) {
-            // The title, back link, grid and export button are reset before loading. The export
-            // button stays disabled until a load succeeds.
-            T("LedgerTitle").Text = "本单记录"; T("BackLedger").Visibility = Visibility.Hidden; grid.ItemsSource = null; B("CsvExport").IsEnabled = false;
-            T("LedgerHint").Text = "读取中"; T("Loading").Text = "正在读取记录"; T("Loading").Visibility = Visibility.Visible;
-            try {
-                var loaded = await J.WithRetry(delegate { return client.Ledger(id); }); var data = loaded.Rows;
-                // A null catalog keeps the one from the previous load.
-                catalog = loaded.Catalog ?? catalog;
-                entries = data.Select(delegate(object o) { return new Entry(o, grid.ActualWidth); }).ToArray();
-                grid.ItemsSource = null;
-                // A positive id shows the full history of a single record, titled from its first
-                // entry, and skips all list filtering.
-                if(id > 0) {
-                    T("LedgerTitle").Text = entries.Length == 0 ? "流水不存在" : entries[0].ProductLine + " · " + entries[0].Direction;
-                    T("LedgerHint").Text = entries.Length == 0 ? "记录号 " + id + " 没有匹配结果" : "完整扫码记录";
-                    grid.ItemsSource = entries; T("Empty").Text = "暂未查询到流水"; T("BackLedger").Visibility = Visibility.Visible; B("CsvExport").IsEnabled = true;
-                    Show("Empty", entries.Length == 0);
-                    return;
-                }
-                var matches = entries.Where(delegate(Entry e) { return Keep(e); }).ToArray();
-                var active = matches.Where(delegate(Entry e) { return !e.Return; }).ToArray();
-                // Switch index 1 shows all matches including returns. Any other index hides
-                // returned entries.
-                Entry[] rows = V<Selector>("Switch").SelectedIndex == 1 ? matches : active;
-                // Filter index 2 keeps only the first entry for each OrderKey.
-                if(V<Selector>("Filter").SelectedIndex == 2) rows = rows.GroupBy(delegate(Entry e) { return e.OrderKey; }).Select(delegate(IGrouping<string, Entry> g) { return g.First(); }).ToArray();
-                // Within each Variant only the first row shows unless its Key is in expanded. For
-                // example, three rows of one variant show as one until expanded.
-                var visible = rows.Where(delegate(Entry e) { return expanded.Contains(e.Key) || rows.First(delegate(Entry x) { return x.Variant == e.Variant; }) == e; }).ToArray();
-                grid.ItemsSource = visible;
-                T("Empty").Text = V<Selector>("Switch").SelectedIndex == 1 ? "暂未查询到流水" : "暂未查询到正常流水";
-                Show("Empty", visible.Length == 0);
-                T("LedgerHint").Text = "最近 100 笔  ·  双击查看流水";
-                B("CsvExport").IsEnabled = true;
-            } catch(Exception ex) { grid.ItemsSource = null; ShowStatus("流水读取失败：" + ex.Message, "Bad"); B("CsvExport").IsEnabled = false; }
-            finally { T("Loading").Visibility = Visibility.Collapsed; }
-        }
+        Task<Choice> Choose(Ticket ticket, object data, string current, bool duplicate) { return Ask(ticket, data, current, duplicate, 0, W); }
     }
 }

@@ -20,6 +20,70 @@ namespace Aldalix
     sealed partial class Desk : View
     {
         /// <summary>
+        /// The open batch summary and the controls its handlers read; BatchSummary sets them anew
+        /// for each dialog.
+        /// </summary>
+        Window window;
+        DockPanel root;
+        ContextMenu menu;
+        Button accept;
+        TextBox amount;
+        TextBlock difference, focus;
+        Dictionary<int, Expander> lookup;
+        Dictionary<int, TextBlock> detailRows;
+        ScrollViewer scroll;
+
+        /// <summary>
+        /// Bookable, booked or matching the order; every other status needs a check.
+        /// </summary>
+        static bool Good(string status) => status == "ready" || status == "recorded" || status == "matched";
+
+        string GroupStatus(string status)
+        {
+            switch (status)
+            {
+                case "ready": return "可" + J.Dir(mode);
+                case "recorded": return "已" + J.Dir(mode);
+                case "matched": return "原单一致";
+                case "duplicate": return "重复扫码";
+                case "nostock": return "无库存，未出库";
+                case "unassigned": return "空白标签待选品";
+                case "invalidlabel": return "标签无效或不属于本账号";
+                case "mismatch": return "原订单与码不匹配";
+                case "notfound": return "未查到该码出库";
+                default: return Scan.Alert(status);
+            }
+        }
+
+        /// <summary>
+        /// The AI review payload of one batch: kinds and counts only, with the list numbers of the
+        /// codes of each kind, never a code or a name. Null when every code passed and no photo
+        /// position repeats a code.
+        /// </summary>
+        Func<object> BatchRequest(string mode, string[] codes, string[] statuses, BatchPhoto.Anchor[] positions)
+        {
+            var issues = Enumerable.Range(0, codes.Length).Where(i => !Good(statuses[i])).GroupBy(i => statuses[i])
+                .Select(g => new { kind = g.Key, count = g.Count(), numbers = g.Select(i => i + 1).ToArray() }).ToArray();
+            int repeated = positions == null ? 0 : positions.Length - positions.Select(point => point.Text).Distinct(StringComparer.Ordinal).Count();
+            if (issues.Length == 0 && repeated == 0) return null;
+            return () => new { kind = "batch", mode, codes = codes.Length, issues, repeated, consent = true };
+        }
+
+        /// <summary>
+        /// The summary's review button opens the assistant over the summary with the batch payload.
+        /// </summary>
+        sealed class ReviewButton
+        {
+            readonly Desk desk;
+            internal Func<object> request;
+            internal ReviewButton(Desk owner) { desk = owner; }
+            internal void Click(object sender, RoutedEventArgs args)
+            {
+                new AiDialog(desk.window, desk.api.Call, "batch", request).W.ShowDialog();
+            }
+        }
+
+        /// <summary>
         /// Draws at most 760 wide, keeping the preview's aspect ratio and falling back to 1.5
         /// without an image; for a 1600×1200 preview the width is min(760, 826.7) = 760 and the
         /// height is 570. Only the first position holding a given code counts, and later ones with
@@ -425,6 +489,46 @@ namespace Aldalix
             }
             // ShowDialog returns a nullable bool, so a false or null result both give false.
             return window.ShowDialog() == true;
+
+            // Compares the typed physical count with the codes ready to record.
+            void SetDifference(object sender, TextChangedEventArgs args)
+            {
+                string text = amount.Text.Trim();
+                bool valid = int.TryParse(text, out int counted) && counted >= 0;
+                int gap = counted - ready;
+                difference.Text = text.Length == 0 ? "" : !valid ? "请输入件数" : gap == 0 ? "与可" + J.Dir(mode) + "件数一致" : "实物" + (gap > 0 ? "多 " + gap : "少 " + -gap) + " 件，请核对";
+                difference.Foreground = Tone(valid && gap == 0 ? "Good" : "Bad");
+            }
+
+            void RecordReady(object sender, RoutedEventArgs args)
+            {
+                window.DialogResult = true;
+            }
+
+            // A marker click shows that code in the info line, opens its group and brings its
+            // line into view once the group has been laid out.
+            void Preview(int index, bool duplicate)
+            {
+                focus.Text = "第 " + (index + 1) + " 码   " + J.Or(J.Text(rows[index], "name"), "品种待确认") + "   " + (duplicate ? "同码位置，未计入" : GroupStatus(statuses[index]));
+                lookup[index].IsExpanded = true;
+                window.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, (Action)(() => detailRows[index].BringIntoView()));
+            }
+
+            // Writes the batch list, or only its issues and repeated codes, through Csv.
+            void Export(bool onlyIssues)
+            {
+                var table = new Csv(title.Replace("预览", "").Replace("结果", "") + "清单", "清单编号", "分类", "商品规格", "码位类型", "涉及件数", "本次记账件数");
+                table.Protect(codes);
+                for (int i = 0; i < codes.Length; i++)
+                {
+                    int seen = photo ? positions.Count(point => point.Text == codes[i]) : 1;
+                    bool good = Good(statuses[i]);
+                    if (onlyIssues && good && seen <= 1) continue;
+                    table.Add((i + 1).ToString(), (good ? "绿色 · " : "红色 · ") + GroupStatus(statuses[i]), table.PublicText(J.Text(rows[i], "name")),
+                        !photo ? "扫码枪" : seen > 1 ? "同码 " + seen + " 个位置" : "单一码位", Math.Max(1, seen).ToString(), (statuses[i] == "recorded" ? 1 : 0).ToString());
+                }
+                Program.UpdateError(window, table.Save(window));
+            }
         }
 
         /// <summary>
