@@ -177,7 +177,7 @@ namespace Aldalix
         async Task Navigate(int index)
         {
             if (Busy()) return;
-            // Each navigation takes a new revision number and passes it to LoadLedger.
+            // Each navigation takes a new revision number and passes it to Load.
             int current = ++revision;
             tab = index;
             Show("ScanPane", tab == 0);

@@ -61,7 +61,7 @@ namespace Aldalix.Tests
             var skipped = await In("CODE-0002", true);
             Assert.Equal("重复扫码，已跳过", skipped.Result);
             Assert.False(skipped.OK);
-            Assert.Equal(1, asked.Count);
+            Assert.Single(asked);
             var again = await In("CODE-0002");
             Assert.Equal("CODE-0002 duplicate", asked.Last());
             Assert.Equal(2, again.Stock);
@@ -116,7 +116,7 @@ namespace Aldalix.Tests
             Assert.Equal(new[] { label }, asked);
             Assert.Equal("乌龙茶 · 小包", first.Name);
             var sold = await Out(label, "A-9", true);
-            Assert.Equal(1, asked.Count);
+            Assert.Single(asked);
             Assert.Equal("乌龙茶 · 小包", sold.Name);
             Assert.Equal("已出库 1 件", sold.Result);
             Assert.Equal("标签无效或不属于本账号", (await In("YMC1" + new string('F', 24), true)).Result);
