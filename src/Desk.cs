@@ -31,7 +31,7 @@ namespace Aldalix {
         readonly string account;
         readonly bool canManage;
         /// <summary>
-        /// Tickets wait here until Pump takes them. ReadGun refuses new scans once it holds 100.
+        /// Tickets wait here until Drain takes them. ReadGun refuses new scans once it holds 100.
         /// </summary>
         readonly Queue<Ticket> queue = new Queue<Ticket>();
         /// <summary>
@@ -77,16 +77,16 @@ namespace Aldalix {
         /// </summary>
         readonly bool[] quick = { false, true, false };
         /// <summary>
-        /// running is true while the Pump loop is active. leaving makes Pump call Close once the
-        /// queue has been drained.
+        /// running is true while the Drain loop or a batch is active. leaving is set once the window
+        /// is about to close.
         /// </summary>
         bool running, leaving, ready;
         object[] catalog;
         Entry[] entries = new Entry[0];
         internal Entry[] traceMatches = new Entry[0];
         /// <summary>
-        /// Ledger keys whose further rows of the same variant are shown. Without an entry here,
-        /// only the first row of each variant appears.
+        /// Batch keys of the trace tab whose parts are shown. Without an entry here, a batch shows
+        /// as one row.
         /// </summary>
         readonly HashSet<string> expanded = new HashSet<string>();
         string editedScan = "";
