@@ -102,6 +102,8 @@ namespace Aldalix {
 					// code; its name goes back to the server as labelName.
 					async Task<string> SelectLabels(Window owner) {
 						Choice choice = await Ask(new Ticket(firstBlank, mode, order, false, batchReceipt), null, "", false, labelCount, owner);
+						// A chosen product closes the summary, so the loop checks the batch again with it.
+						if (choice != null) owner.DialogResult = true;
 						return choice == null ? null : choice.Name;
 					}
 				} catch (Exception e) {

@@ -120,9 +120,9 @@ namespace Aldalix
         private static Failure Invalid() { return new Failure("更新包校验未通过，已保留当前版本。请稍后重试。"); }
         /// <summary>
         /// The order matters: Discover takes the first mirror that answers, and Fetch starts from
-        /// the same list.
+        /// the same list. ALDALIX_UPDATES, when set, replaces the fixed mirrors with its addresses.
         /// </summary>
-        private static Uri[] Sources(HttpClient client) { return new[] { new Uri("https://download.updates.example/"), new Uri("https://mirror-one.example/"), new Uri("https://mirror-two.example/app/") }; }
+        private static Uri[] Sources(HttpClient client) { return Environment.GetEnvironmentVariable("ALDALIX_UPDATES") is { Length: > 0 } mirrors ? Array.ConvertAll(mirrors.Split(new[] { ' ', ';' }, StringSplitOptions.RemoveEmptyEntries), x => new Uri(x)) : new[] { new Uri("https://download.updates.example/"), new Uri("https://mirror-one.example/"), new Uri("https://mirror-two.example/app/") }; }
         private async Task<Manifest> Read(HttpClient client, Uri site, CancellationToken cancel)
         {
             using (var cts = CancellationTokenSource.CreateLinkedTokenSource(cancel))

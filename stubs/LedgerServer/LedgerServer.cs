@@ -12,7 +12,8 @@
  * A store belongs to one administrator account; sub-accounts sign in as "admin/child". Customers,
  * labels, invites and the AI key belong to the store; scans, movements, receipts and pictures
  * belong to each account. This file holds the transport, the data kept, sign-in, the team and the
- * AI key; LedgerServer.Ledger.cs holds the routes that read and write the ledger.
+ * AI key; LedgerServer.Ledger.cs holds the routes that read and write the ledger, and
+ * LedgerServer.Release.cs the release mirror for the client's updater.
  */
 using System;
 using System.Collections.Generic;
@@ -93,10 +94,10 @@ public sealed partial class LedgerServer : IDisposable {
     sealed class Invite { internal string Id, Code, Status = "active", CreatedAt, ExpiresAt, RequestId; internal DateTime Expires; }
 
     /// <summary>
-    /// One request on its way through Dispatch; handlers set Cookie or Image for the reply.
+    /// One request on its way through Dispatch; handlers set Cookie, or Image and its Type, for the reply.
     /// </summary>
     sealed class Exchange {
-        internal string Route, Name = "", Token = "", Cookie;
+        internal string Route, Name = "", Token = "", Cookie, Type = "image/jpeg";
         internal bool Post;
         internal byte[] Data = new byte[0], Image;
         internal object Body;
@@ -190,14 +191,17 @@ public sealed partial class LedgerServer : IDisposable {
             int mark = raw.IndexOf('?');
             string path = mark < 0 ? raw : raw.Substring(0, mark);
             if (mark >= 0) exchange.Name = QueryName(raw.Substring(mark + 1));
-            if (!path.StartsWith("/api/", StringComparison.Ordinal) || !routes.ContainsKey(path.Substring(5))) throw new Refusal(404, "服务器没有这项功能，请先升级服务器。");
-            exchange.Route = path.Substring(5);
-            exchange.Post = request.HttpMethod == "POST";
-            if (!exchange.Post && request.HttpMethod != "GET") throw new Refusal(405, "不支持这种请求方式。");
-            exchange.Token = request.Cookies["ledger_session"]?.Value ?? "";
-            using (var memory = new MemoryStream()) { request.InputStream.CopyTo(memory); exchange.Data = memory.ToArray(); }
-            if (exchange.Post && exchange.Route != "picture") exchange.Body = Parse(exchange.Data);
-            lock (gate) reply = Dispatch(exchange);
+            if (Release != null && request.HttpMethod == "GET" && path is "/windows.json" or "/Aldalix.exe") reply = Publish(path == "/Aldalix.exe", exchange);
+            else {
+                if (!path.StartsWith("/api/", StringComparison.Ordinal) || !routes.ContainsKey(path.Substring(5))) throw new Refusal(404, "服务器没有这项功能，请先升级服务器。");
+                exchange.Route = path.Substring(5);
+                exchange.Post = request.HttpMethod == "POST";
+                if (!exchange.Post && request.HttpMethod != "GET") throw new Refusal(405, "不支持这种请求方式。");
+                exchange.Token = request.Cookies["ledger_session"]?.Value ?? "";
+                using (var memory = new MemoryStream()) { request.InputStream.CopyTo(memory); exchange.Data = memory.ToArray(); }
+                if (exchange.Post && exchange.Route != "picture") exchange.Body = Parse(exchange.Data);
+                lock (gate) reply = Dispatch(exchange);
+            }
         } catch (Refusal refusal) {
             status = refusal.Status; reply = refusal.Reply;
         } catch (Exception e) {
@@ -227,7 +231,7 @@ public sealed partial class LedgerServer : IDisposable {
             byte[] data;
             response.StatusCode = status;
             if (status == 200 && exchange.Image != null) {
-                response.ContentType = "image/jpeg";
+                response.ContentType = exchange.Type;
                 data = exchange.Image;
             } else {
                 response.ContentType = "application/json; charset=utf-8";

@@ -11,7 +11,8 @@ using Xunit;
 namespace Aldalix.Tests
 {
     // Starts the ledger stand-in of stubs/ on a free loopback port and points the client at it
-    // through ALDALIX_API, as the README's start command does.
+    // through ALDALIX_API, as the README's start command does; given a client build, the stand-in
+    // publishes it and ALDALIX_UPDATES points the updater at it.
     public sealed class Ledger : IDisposable
     {
         internal const string Account = "admin", Password = "admin-password-1";
@@ -25,12 +26,13 @@ namespace Aldalix.Tests
             try { return ((IPEndPoint)probe.LocalEndpoint).Port; } finally { probe.Stop(); }
         }
 
-        public Ledger()
+        public Ledger(string release = null)
         {
             Address = "http://127.0.0.1:" + FreePort() + "/";
-            server = new LedgerServer(Address, Account, Password);
+            server = new LedgerServer(Address, Account, Password) { Release = release };
             server.Start();
             Environment.SetEnvironmentVariable("ALDALIX_API", Address);
+            Environment.SetEnvironmentVariable("ALDALIX_UPDATES", release == null ? null : Address);
         }
 
         internal async Task<Api> SignIn()
@@ -43,6 +45,7 @@ namespace Aldalix.Tests
         public void Dispose()
         {
             Environment.SetEnvironmentVariable("ALDALIX_API", null);
+            Environment.SetEnvironmentVariable("ALDALIX_UPDATES", null);
             server.Dispose();
         }
     }

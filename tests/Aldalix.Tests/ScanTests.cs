@@ -121,5 +121,23 @@ namespace Aldalix.Tests
             Assert.Equal("已出库 1 件", sold.Result);
             Assert.Equal("标签无效或不属于本账号", (await In("YMC1" + new string('F', 24), true)).Result);
         }
+
+        // The passes of a batch as Desk.OpenBatch sends them: a check, a check again under the product
+        // chosen for its blank labels with a new id, then the confirm.
+        [Fact]
+        public async Task ABatchOfBlankLabelsIsCheckedAgainUnderItsProductAndThenBooked()
+        {
+            await Start();
+            var codes = new LabelBatch(await api.Call("labels", new { requestId = Guid.NewGuid().ToString("D"), name = "", count = 2 })).Codes;
+            var req = new Dictionary<string, object> { { "id", Guid.NewGuid().ToString("N") }, { "codes", codes }, { "source", "gun" }, { "mode", "in" }, { "order", "" }, { "place", "" }, { "confirm", false } };
+            receipt.Attach(req);
+            Func<Task<string[]>> pass = async () => J.Rows(J.Get(await api.Call("batch", req), "items")).Select(row => J.Text(row, "status")).ToArray();
+            Assert.Equal(new[] { "unassigned", "unassigned" }, await pass());
+            req["id"] = Guid.NewGuid().ToString("N");
+            req["labelName"] = "乌龙茶 · 小包";
+            Assert.Equal(new[] { "ready", "ready" }, await pass());
+            req["confirm"] = true;
+            Assert.Equal(new[] { "recorded", "recorded" }, await pass());
+        }
     }
 }

@@ -7,12 +7,14 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
+using Aldalix.Stubs;
 using Xunit;
 
 namespace Aldalix.Tests
 {
-    // The updater against a test mirror whose package is this build of the client, signed with the
-    // stand-in release key's private half.
+    // The updater against the stand-in's release mirror, which publishes this build of the client,
+    // and against a mirror of the test's own that serves wrong or malformed manifests, signed with
+    // the stand-in release key's private half.
     public class UpdateTests : IDisposable
     {
         static readonly byte[] Package = File.ReadAllBytes(typeof(J).Assembly.Location);
@@ -37,26 +39,33 @@ namespace Aldalix.Tests
             byte[] signature;
             using (var rsa = new RSACryptoServiceProvider())
             {
-                rsa.FromXmlString(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ReleasePrivate.xml")));
+                using (var key = new StreamReader(typeof(LedgerServer).Assembly.GetManifestResourceStream("ReleasePrivate.xml"))) rsa.FromXmlString(key.ReadToEnd());
                 signature = rsa.SignHash(Digest(signed), CryptoConfig.MapNameToOID("SHA256"));
             }
             return J.Codec().Serialize(new { versionName = version, sha256 = BitConverter.ToString(Digest(hashed)).Replace("-", "").ToLowerInvariant(), size = Package.Length, signature = Convert.ToBase64String(signature) });
         }
 
-        Task<bool> Run(string manifest, Version installed)
+        Task<bool> Run(HttpClient client, Version installed)
         {
             var update = new WindowsUpdate(root, new string[0], installed, (label, percent) => { }, path => { launched.Add(path); return Task.FromResult(true); });
-            return update.Run(new HttpClient(new Mirror { Manifest = manifest }), CancellationToken.None);
+            return update.Run(client, CancellationToken.None);
         }
+
+        Task<bool> Run(string manifest, Version installed) { return Run(new HttpClient(new Mirror { Manifest = manifest }), installed); }
 
         string Installed { get { return Path.Combine(root, WindowsUpdate.Current.ToString(), "有码可查.exe"); } }
 
         public void Dispose() { if (Directory.Exists(root)) Directory.Delete(root, true); }
 
         [Fact]
-        public async Task VerifiedPackageLandsInItsVersionFolderAndIsLaunched()
+        public async Task TheStandInsReleaseLandsVerifiedInItsVersionFolderAndIsLaunched()
         {
-            Assert.True(await Run(Manifest(WindowsUpdate.Current.ToString(), Package, Package), new Version(0, 9, 0)));
+            using (new Ledger(typeof(J).Assembly.Location))
+            {
+                Assert.False(await Run(WindowsUpdate.Client(), WindowsUpdate.Current));
+                Assert.False(Directory.Exists(root));
+                Assert.True(await Run(WindowsUpdate.Client(), new Version(0, 9, 0)));
+            }
             Assert.Equal(Package, File.ReadAllBytes(Installed));
             Assert.Equal(new[] { Installed }, launched);
             Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(Installed), "*.part"));
@@ -76,10 +85,8 @@ namespace Aldalix.Tests
         }
 
         [Fact]
-        public async Task TheSameVersionIsNoUpdateAndAMalformedManifestFails()
+        public async Task AMalformedManifestFails()
         {
-            Assert.False(await Run(Manifest(WindowsUpdate.Current.ToString(), Package, Package), WindowsUpdate.Current));
-            Assert.False(Directory.Exists(root));
             await Assert.ThrowsAsync<Failure>(() => Run(Manifest("01.0.0", Package, Package), new Version(0, 9, 0)));
             Assert.Empty(launched);
         }
