@@ -52,9 +52,15 @@ internal sealed class Api : IDisposable {
     int first;
     bool signedIn;
 
+    /// <summary>
+    /// The addresses in the environment variable name, separated by spaces or semicolons; the fixed
+    /// list when it is unset or empty.
+    /// </summary>
+    internal static Uri[] Addresses(string name, Uri[] fixedSites) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } addresses ? Array.ConvertAll(addresses.Split(new[] { ' ', ';' }, StringSplitOptions.RemoveEmptyEntries), x => new Uri(x)) : fixedSites;
+
     internal Api() {
-        // ALDALIX_API, when set, replaces the mirror list with its addresses, separated by spaces.
-        sites = Environment.GetEnvironmentVariable("ALDALIX_API") is { Length: > 0 } mirrors ? Array.ConvertAll(mirrors.Split(new[] { ' ', ';' }, StringSplitOptions.RemoveEmptyEntries), x => new Uri(x)) : Sites;
+        // ALDALIX_API, when set, replaces the mirror list with its addresses.
+        sites = Addresses("ALDALIX_API", Sites);
         var handler = Handler();
         handler.UseCookies = true;
         handler.CookieContainer = cookies;

@@ -122,7 +122,7 @@ namespace Aldalix
         /// The order matters: Discover takes the first mirror that answers, and Fetch starts from
         /// the same list. ALDALIX_UPDATES, when set, replaces the fixed mirrors with its addresses.
         /// </summary>
-        private static Uri[] Sources(HttpClient client) { return Environment.GetEnvironmentVariable("ALDALIX_UPDATES") is { Length: > 0 } mirrors ? Array.ConvertAll(mirrors.Split(new[] { ' ', ';' }, StringSplitOptions.RemoveEmptyEntries), x => new Uri(x)) : new[] { new Uri("https://download.updates.example/"), new Uri("https://mirror-one.example/"), new Uri("https://mirror-two.example/app/") }; }
+        private static Uri[] Sources(HttpClient client) { return Api.Addresses("ALDALIX_UPDATES", new[] { new Uri("https://download.updates.example/"), new Uri("https://mirror-one.example/"), new Uri("https://mirror-two.example/app/") }); }
         private async Task<Manifest> Read(HttpClient client, Uri site, CancellationToken cancel)
         {
             using (var cts = CancellationTokenSource.CreateLinkedTokenSource(cancel))
