@@ -90,6 +90,8 @@ namespace Aldalix {
 						if (!BatchSummary(rows, codes, statuses, order, confirm, labelCount, async w => {
 								string picked = await SelectLabels(w);
 								if (picked != null) selection = picked;
+								// A chosen product closes the summary, so the loop checks the batch again with it.
+								if (picked != null) w.DialogResult = true;
 								return picked != null;
 							})) { break; }
 						if (done) break;
@@ -102,8 +104,6 @@ namespace Aldalix {
 					// code; its name goes back to the server as labelName.
 					async Task<string> SelectLabels(Window owner) {
 						Choice choice = await Ask(new Ticket(firstBlank, mode, order, false, batchReceipt), null, "", false, labelCount, owner);
-						// A chosen product closes the summary, so the loop checks the batch again with it.
-						if (choice != null) owner.DialogResult = true;
 						return choice == null ? null : choice.Name;
 					}
 				} catch (Exception e) {
