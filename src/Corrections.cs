@@ -188,7 +188,7 @@ namespace Aldalix {
             // otherwise both are null. Every correction carries the version that was loaded
             // earlier.
             try{var delivering=Posting&&deliveryCustomer!=null;await api.Call("correct",new{account,scanId,version=J.Text(snapshot,"version"),customerId=delivering?deliveryCustomer.Id:null,receiptId=delivering?deliveryId:null,name=product.Text.Trim(),quantity,order=order.Text.Trim(),note=notes.Text.Trim(),post=Posting,reason=reason.Text.Trim()});writing=false;DialogResult=true;}
-            catch(Exception ex){writing=false;body.IsEnabled=true;var failure=ex as Failure;uncertain|=failure==null||failure.Uncertain;Error(ex,uncertain||failure.Status==409||failure.Status==403);if(body.IsEnabled)save.IsEnabled=true;}
+            catch(Exception ex){writing=false;body.IsEnabled=true;var failure=ex as Failure;var unknown=failure==null||failure.Uncertain;uncertain|=unknown;Error(ex,unknown||failure.Status==409||failure.Status==403);if(body.IsEnabled)save.IsEnabled=true;}
         }
     }
 }
