@@ -183,35 +183,35 @@ internal sealed class Customers : View {
         T("Total").Text = (current != null && current.Id != null ? "建单时间    " + J.Time(current.Time) : "全部来货") + "    ·    " + times.Select(x => x.Name).Distinct().Count() + " 种规格    ·    " + times.Sum(x => x.Count) + " 件";
     }
 
-    private void Layout(object param0, SizeChangedEventArgs param1) {
+    private void Layout(object sender, SizeChangedEventArgs args) {
         rows.Columns[3].Visibility = rows.ActualWidth < 550 ? Visibility.Collapsed : Visibility.Visible;
         // Below 550 px the width is the grid width minus 261, but at least 154: at 500 px that
         // gives 239; at 400 px it gives 139, raised to 154.
         rows.Columns[1].Width = rows.ActualWidth < 550 ? new DataGridLength(Math.Max(154, rows.ActualWidth - 168 - 73 - 20), DataGridLengthUnitType.Pixel) : new DataGridLength(12, DataGridLengthUnitType.Star);
     }
 
-    private async void Page(object param0, RoutedEventArgs param1) {
+    private async void Page(object sender, RoutedEventArgs args) {
         await Load(null);
     }
 
-    private void Close(object param0, EventArgs param1) {
+    private void Close(object sender, EventArgs args) {
         closed = true;
     }
 
-    private void Filter(object param0, TextChangedEventArgs param1) {
+    private void Filter(object sender, TextChangedEventArgs args) {
         Show("QueryHint", F("Query").Text.Length == 0);
         Filter(null);
     }
 
-    private void Select(object param0, SelectionChangedEventArgs param1) {
+    private void Select(object sender, SelectionChangedEventArgs args) {
         SelectProfile();
     }
 
-    private void SelectReceipt(object param0, SelectionChangedEventArgs param1) {
+    private void SelectReceipt(object sender, SelectionChangedEventArgs args) {
         SelectOrder();
     }
 
-    private async void Add(object param0, RoutedEventArgs param1) {
+    private async void Add(object sender, RoutedEventArgs args) {
         Inbound.Customer saved = await Inbound.Choose(api, W, false);
         // Null means the chooser was cancelled. The query is cleared so the new customer cannot be
         // filtered out, then the list is reloaded with that customer selected.
@@ -220,12 +220,12 @@ internal sealed class Customers : View {
         await Load(saved.Id);
     }
 
-    private async void Refresh(object param0, RoutedEventArgs param1) {
+    private async void Refresh(object sender, RoutedEventArgs args) {
         Profile selected = directory.SelectedItem as Profile;
         await Load(selected == null ? null : selected.Id);
     }
 
-    private void Choose(object param0, RoutedEventArgs param1) {
+    private void Choose(object sender, RoutedEventArgs args) {
         Profile selected = directory.SelectedItem as Profile;
         // Refused while loading and for a customer whose Id is empty.
         if (selected == null || busy || selected.Id.Length == 0) return;
@@ -233,7 +233,7 @@ internal sealed class Customers : View {
         W.DialogResult = true;
     }
 
-    private void Resume(object param0, RoutedEventArgs param1) {
+    private void Resume(object sender, RoutedEventArgs args) {
         Profile selected = directory.SelectedItem as Profile;
         Delivery current = orders.SelectedItem as Delivery;
         // Only an open receipt can be resumed; the built-in entry is never open.
@@ -243,7 +243,7 @@ internal sealed class Customers : View {
         W.DialogResult = true;
     }
 
-    private void Export(object param0, RoutedEventArgs param1) {
+    private void Export(object sender, RoutedEventArgs args) {
         // Shows the text returned by Save in the total line.
         T("Total").Text = Report().Save(W);
     }

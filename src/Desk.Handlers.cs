@@ -140,7 +140,7 @@ sealed partial class Desk : View {
  /// below 1040 means compact. A 1000×600 window is phone and compact but not tiny, which gives tab
  /// height 32, hero height 120 and a 92×94 photo area.
  /// </summary>
- void jl(object param0, SizeChangedEventArgs param1) {
+ void Resize(object sender, SizeChangedEventArgs args) {
   var phone = W.ActualHeight < 690;
   var tiny = W.ActualHeight < 590;
   var compact = W.ActualWidth < 1040;
@@ -173,11 +173,11 @@ sealed partial class Desk : View {
  /// Opens evidence for the selected recent scan. It does nothing when no RecentItem is selected or
  /// the desk is busy.
  /// </summary>
- async void jm(object param0, MouseButtonEventArgs param1) {
+ async void RecentDoubleClick(object sender, MouseButtonEventArgs args) {
   var item = log.SelectedItem as RecentItem;
   if (item != null && !Busy()) await Evidence(item.outcome);
  }
- async void jn(object param0, RoutedEventArgs param1) {
+ async void RecentEvidenceClick(object sender, RoutedEventArgs args) {
   var item = log.SelectedItem as RecentItem;
   if (item != null && !Busy()) await Evidence(item.outcome);
  }
@@ -185,7 +185,7 @@ sealed partial class Desk : View {
  /// A pending customer pick cancels closing silently. Running or queued scans cancel it with a
  /// notice.
  /// </summary>
- void jo(object s, System.ComponentModel.CancelEventArgs e) {
+ void WindowClosing(object s, System.ComponentModel.CancelEventArgs e) {
   if (SelectingCustomer) { e.Cancel = true; return; }
   if (running || queue.Count > 0) { e.Cancel = true; Notice("请先处理完待确认的扫码，再退出。"); }
  }
@@ -193,18 +193,18 @@ sealed partial class Desk : View {
  /// ChooseCustomer checks ready after its await, so once this runs, a customer picked in the
  /// meantime is not applied.
  /// </summary>
- void jp(object param0, EventArgs param1) { ready = false; revision++; paint++; }
- void jq(object param0, EventArgs param1) { Arm(); }
+ void WindowClosed(object sender, EventArgs args) { ready = false; revision++; paint++; }
+ void WindowActivated(object sender, EventArgs args) { Arm(); }
  /// <summary>
  /// Re-arms only on the scan tab, and never while the order box has keyboard focus.
  /// </summary>
- void jr(object param0, EventArgs param1) { if (tab == 0 && !F("Order").IsKeyboardFocused) Arm(); }
- void js(object param0, RoutedEventArgs param1) { if (!Busy()) ShowCustomers(); }
+ void WindowStateChanged(object sender, EventArgs args) { if (tab == 0 && !F("Order").IsKeyboardFocused) Arm(); }
+ void CustomersClick(object sender, RoutedEventArgs args) { if (!Busy()) ShowCustomers(); }
  /// <summary>
  /// Refuses to update while the scanner box still holds text. Off the scan tab it shows a notice
  /// instead of re-arming. leaving is set before the window is closed.
  /// </summary>
- async void jt(object param0, RoutedEventArgs param1) {
+ async void UpdateClick(object sender, RoutedEventArgs args) {
   if (Busy()) return;
   if (gun.Text.Length > 0) {
    T("ServerState").Text = "请先提交或清空扫码框再更新";
@@ -213,7 +213,7 @@ sealed partial class Desk : View {
   }
   if (UpdateWindow.Run(W)) { leaving = true; W.Close(); } else Arm();
  }
- void ju(object param0, RoutedEventArgs param1) {
+ void LedgerUpdateClick(object sender, RoutedEventArgs args) {
   if (Busy()) return;
   if (gun.Text.Length > 0) {
    T("ServerState").Text = "请先提交或清空扫码框再更新";
@@ -222,57 +222,57 @@ sealed partial class Desk : View {
   }
   if (UpdateWindow.Run(W)) { leaving = true; W.Close(); } else Arm();
  }
- void jx(object param0, RoutedEventArgs param1) { Mode("in"); }
- void jy(object param0, RoutedEventArgs param1) { Mode("out"); }
- void jz(object param0, RoutedEventArgs param1) { Mode("check"); }
+ void InClick(object sender, RoutedEventArgs args) { Mode("in"); }
+ void OutClick(object sender, RoutedEventArgs args) { Mode("out"); }
+ void CheckClick(object sender, RoutedEventArgs args) { Mode("check"); }
  /// <summary>
  /// Stores the Auto checkbox per mode, with slot 0 for in and slot 1 for out. Check mode is never
  /// stored.
  /// </summary>
- void ka(object param0, RoutedEventArgs param1) { if (mode != "check") quick[mode == "in" ? 0 : 1] = V<CheckBox>("Auto").IsChecked == true; }
- void kb(object param0, RoutedEventArgs param1) { Arm(); }
- void kc(object param0, RoutedEventArgs param1) { ReadGun(); }
+ void AutoClick(object sender, RoutedEventArgs args) { if (mode != "check") quick[mode == "in" ? 0 : 1] = V<CheckBox>("Auto").IsChecked == true; }
+ void WindowLoaded(object sender, RoutedEventArgs args) { Arm(); }
+ void SubmitClick(object sender, RoutedEventArgs args) { ReadGun(); }
  /// <summary>
  /// Enter submits the scanner box and is marked handled so it goes no further.
  /// </summary>
- void kd(object s, KeyEventArgs e) { if (e.Key == Key.Return) { e.Handled = true; ReadGun(); } }
- void ke(object param0, TextChangedEventArgs param1) { GunHint(); }
- void kf(object param0, KeyboardFocusChangedEventArgs param1) { Guidance(); }
- void kg(object param0, KeyboardFocusChangedEventArgs param1) { Guidance(); }
- void kh(object s, KeyEventArgs e) { if (tab == 0 && e.Key == Key.F2) { e.Handled = true; Arm(); } }
+ void GunKeyDown(object s, KeyEventArgs e) { if (e.Key == Key.Return) { e.Handled = true; ReadGun(); } }
+ void GunTextChanged(object sender, TextChangedEventArgs args) { GunHint(); }
+ void GunFocused(object sender, KeyboardFocusChangedEventArgs args) { Guidance(); }
+ void GunUnfocused(object sender, KeyboardFocusChangedEventArgs args) { Guidance(); }
+ void WindowKeyDown(object s, KeyEventArgs e) { if (tab == 0 && e.Key == Key.F2) { e.Handled = true; Arm(); } }
  /// <summary>
  /// Editing the order outside inbound mode resets a visible receipt product. In check mode the
  /// server state returns to the waiting text.
  /// </summary>
- void ki(object param0, TextChangedEventArgs param1) {
+ void OrderTextChanged(object sender, TextChangedEventArgs args) {
   Show("OrderHint", F("Order").Text.Length == 0);
   if (mode != "in" && V<Border>("Receipt").IsVisible) ResetProduct(false);
   if (mode == "check") T("ServerState").Text = "等待核验";
  }
- void kj(object s, KeyEventArgs e) { if (e.Key == Key.Return) { e.Handled = true; Arm(); } }
- void kk(object param0, TextChangedEventArgs param1) { Show("FilterHint", F("Filter").Text.Length == 0); Filter(); }
- void kl(object param0, RoutedEventArgs param1) { Navigate(tab); }
+ void OrderKeyDown(object s, KeyEventArgs e) { if (e.Key == Key.Return) { e.Handled = true; Arm(); } }
+ void FilterTextChanged(object sender, TextChangedEventArgs args) { Show("FilterHint", F("Filter").Text.Length == 0); Filter(); }
+ void RefreshClick(object sender, RoutedEventArgs args) { Navigate(tab); }
  /// <summary>
  /// Exports only on tabs above 0 once entries are loaded. The trace tab exports traceMatches, other
  /// tabs the grid's Entry items, and every entry's Raw is passed as well.
  /// </summary>
- void km(object param0, RoutedEventArgs param1) {
+ void ExportClick(object sender, RoutedEventArgs args) {
   if (tab <= 0 || entries == null) return;
   var csv = Csv.Ledger(tab, tab == 3 ? traceMatches.AsEnumerable() : grid.Items.OfType<Entry>(), entries.Select(x => x.Raw));
   T("Summary").Text = csv.Save(W);
  }
- void kn(object param0, SelectionChangedEventArgs param1) {
+ void LedgerSelectionChanged(object sender, SelectionChangedEventArgs args) {
   // Details is enabled only for a single, non-batch row.
   var row = grid.SelectedItem as Entry; B("Details").IsEnabled = row != null && !row.IsBatch;
  }
- async void kp(object param0, RoutedEventArgs param1) { await Navigate(tab); }
+ async void RetryClick(object sender, RoutedEventArgs args) { await Navigate(tab); }
  /// <summary>
  /// Bundles desk and api so these handlers can reach the desk's fields and start dialogs.
  /// </summary>
  sealed class Actions {
   public Desk desk;
   public Api api;
-  public async void LogOut(object param0, RoutedEventArgs param1) {
+  public async void LogOut(object sender, RoutedEventArgs args) {
    if (desk.Busy()) return;
    // The window is disabled during the logout call. A failed call is ignored, and Again is set and
    // the window closed either way.
@@ -280,10 +280,10 @@ sealed partial class Desk : View {
    try { await api.Call("logout", new System.Collections.Hashtable()); } catch { }
    desk.Again = true; desk.W.Close();
   }
-  public void OpenLabels(object param0, RoutedEventArgs param1) {
+  public void OpenLabels(object sender, RoutedEventArgs args) {
    if (!desk.Busy()) { new Labels(api, desk.W).W.ShowDialog(); desk.Arm(); }
   }
-  public async void ChooseCustomer(object param0, RoutedEventArgs param1) {
+  public async void ChooseCustomer(object sender, RoutedEventArgs args) {
    // SelectingCustomer blocks window closing during the pick. A null pick, or a desk that is no
    // longer ready, changes nothing, and the finally block always clears the flag and re-arms.
    if (!desk.CanChangeCustomer()) return;
@@ -294,19 +294,19 @@ sealed partial class Desk : View {
     await desk.ChangeReceipt(picked.Id, InboundOrder.NewId(), "", false);
    } finally { desk.SelectingCustomer = false; desk.Arm(); }
   }
-  public void OpenErpGuide(object param0, RoutedEventArgs param1) {
+  public void OpenErpGuide(object sender, RoutedEventArgs args) {
    // The ERP guide and the assistant need canManage. The guide gets a callback that opens the
    // assistant in "erp" mode with its review.
    if (!desk.canManage || desk.Busy()) return;
    new ErpGuide(desk.W, (parent, review) => new AiDialog(parent, api.Call, "erp", review).W.ShowDialog()).W.ShowDialog();
    desk.Arm();
   }
-  public void OpenAi(object param0, RoutedEventArgs param1) {
+  public void OpenAi(object sender, RoutedEventArgs args) {
    if (!desk.canManage || desk.Busy()) return;
    new AiDialog(desk.W, api.Call, "", null).W.ShowDialog();
    desk.Arm();
   }
-  public void OpenTeam(object param0, RoutedEventArgs param1) {
+  public void OpenTeam(object sender, RoutedEventArgs args) {
    if (desk.Busy()) return;
    var dialog = new Team(api, desk.W, desk.account); dialog.ShowDialog();
    // After team edits, the product is reset, and the current tab is reloaded unless it is the scan
@@ -321,7 +321,7 @@ sealed partial class Desk : View {
  sealed class TabAction {
   public Actions owner;
   public int n;
-  public void Open(object param0, RoutedEventArgs param1) { owner.desk.Navigate(n); }
+  public void Open(object sender, RoutedEventArgs args) { owner.desk.Navigate(n); }
  }
 }
 }
