@@ -189,7 +189,7 @@ namespace Aldalix
 
             internal void Export(object sender, RoutedEventArgs args)
             {
-                Program.UpdateError(window, Csv.Return(outcome, rows).Save(window));
+                Program.Inform(window, Csv.Return(outcome, rows).Save(window));
             }
             internal void Close(object sender, RoutedEventArgs args)
             {
@@ -256,9 +256,9 @@ namespace Aldalix
                     // The desk's photo is updated only when this window came from a scan and the
                     // desk still shows the same outcome.
                     if (scanResult && desk.displayed == outcome) { desk.paint++; desk.V<Image>("Photo").Source = preview; desk.Show("PhotoHint", false); }
-                    if (window.IsVisible) Program.UpdateError(window, "本账号的商品图片已更新。");
+                    if (window.IsVisible) Program.Inform(window, "本账号的商品图片已更新。");
                 }
-                catch (Exception e) { if (window.IsVisible) Program.UpdateError(window, e is Failure ? e.Message : "未能载入图片，请换一张再试。"); }
+                catch (Exception e) { if (window.IsVisible) Program.Inform(window, e is Failure ? e.Message : "未能载入图片，请换一张再试。"); }
                 finally { upload.IsEnabled = true; }
             }
             internal void Assist(object sender, RoutedEventArgs args)

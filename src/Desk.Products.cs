@@ -160,7 +160,7 @@ namespace Aldalix {
                 };
                 custom.Click += delegate {
                     if (search.Text.Trim().Length > 80) {
-                        Program.UpdateError(win, "库外品名应在 80 字以内。");
+                        Program.Inform(win, "库外品名应在 80 字以内。");
                         return;
                     }
                     chosen.Text = name = search.Text.Trim() + " · " + pack.SelectedItem;
@@ -205,18 +205,18 @@ namespace Aldalix {
             Choice result = null;
             confirm.Click += delegate {
                 if (string.IsNullOrWhiteSpace(name)) {
-                    Program.UpdateError(win, "请先选定商品品规。");
+                    Program.Inform(win, "请先选定商品品规。");
                     return;
                 }
                 int value;
                 if (!int.TryParse(amount.Text, out value) || value <= 0 ||
                     (!inbound && value > stock) || (label && value != 1)) {
-                    Program.UpdateError(win, "请输入有效的正整数，出库不能超过库存。");
+                    Program.Inform(win, "请输入有效的正整数，出库不能超过库存。");
                     return;
                 }
                 if (duplicate) { bool? answer = repeated.IsChecked;
                     if (!answer.GetValueOrDefault() || !answer.HasValue) {
-                        Program.UpdateError(win, "核对实物后再勾选重复登记。");
+                        Program.Inform(win, "核对实物后再勾选重复登记。");
                         return;
                     }
                 }

@@ -527,7 +527,7 @@ namespace Aldalix
                     table.Add((i + 1).ToString(), (good ? "绿色 · " : "红色 · ") + GroupStatus(statuses[i]), table.PublicText(J.Text(rows[i], "name")),
                         !photo ? "扫码枪" : seen > 1 ? "同码 " + seen + " 个位置" : "单一码位", Math.Max(1, seen).ToString(), (statuses[i] == "recorded" ? 1 : 0).ToString());
                 }
-                Program.UpdateError(window, table.Save(window));
+                Program.Inform(window, table.Save(window));
             }
         }
 

@@ -130,10 +130,9 @@ namespace Aldalix
         }
 
         /// <summary>
-        /// Shows any notice to the user, not only update errors, as an informational message box
-        /// owned by the given window.
+        /// Shows a notice to the user as an informational message box owned by the given window.
         /// </summary>
-        internal static void UpdateError(Window w, string message)
+        internal static void Inform(Window w, string message)
         {
             MessageBox.Show(w, message, "ICHNAIA · 扫码溯源", MessageBoxButton.OK, MessageBoxImage.Information);
         }

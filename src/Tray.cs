@@ -55,7 +55,7 @@ namespace Aldalix {
 			previous = window.WindowState; taskbar = window.ShowInTaskbar; changing = true;
 			// Parked is set last, so a failure rolls back the state and hides the icon.
 			try { ShowIcon(); window.WindowState = WindowState.Minimized; window.ShowInTaskbar = false; Parked = true; }
-			catch (Exception) { window.ShowInTaskbar = taskbar; window.WindowState = previous; if (icon != null) icon.Visible = false; Program.UpdateError(window, "暂时无法收进托盘，请使用右上角的最小化按钮。"); }
+			catch (Exception) { window.ShowInTaskbar = taskbar; window.WindowState = previous; if (icon != null) icon.Visible = false; Program.Inform(window, "暂时无法收进托盘，请使用右上角的最小化按钮。"); }
 			finally { changing = false; } }
 		internal void Restore() { if (closed || !Parked || changing) return; changing = true;
 			// Parked is true only after ShowIcon succeeds, so icon is not null here.

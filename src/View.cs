@@ -46,7 +46,7 @@ namespace Aldalix
 
         protected void Notice(string text)
         {
-            Program.UpdateError(W, text);
+            Program.Inform(W, text);
         }
     }
 }
