@@ -225,14 +225,13 @@ namespace Aldalix
                     // The check uses the scaled height, which rejects images more than about 3.05
                     // times as tall as they are wide.
                     if (preview.PixelHeight > 2200) throw new Failure("图片过长，请先裁剪。");
-                    Window confirm = null;
                     var body = new StackPanel();
                     // The trailing "· 小包/整条/整件" suffix is removed only from the question text. The
                     // upload still uses the full name.
                     body.Children.Add(Label($"照片对应 {Regex.Replace(name, @"\s*·\s*(小包|整条|整件)$", "")} 吗？", 17, true));
                     body.Children.Add(new Image { Source = preview, Height = 250, Stretch = Stretch.Uniform });
                     body.Children.Add(Label("仅更新本账号此品名下的各包装图片。", 14, false));
-                    confirm = desk.Dialog("确认品规后上传", body, 456); confirm.Owner = window;
+                    var confirm = desk.Dialog("确认品规后上传", body, 456); confirm.Owner = window;
                     var ok = ButtonOf("确认品规并上传", true); var cancel = ButtonOf("取消", false);
                     // OK closes the dialog with true. The cancel button closes it with false,
                     // including on Esc.

@@ -43,12 +43,11 @@ namespace Aldalix
                 if (!ready || revision != this.revision || (!scanResult ? entry != grid.SelectedItem : running || W.OwnedWindows.Count > 0)) return;
                 var content = new StackPanel();
                 var window = Dialog("商品与流水", content, 692);
-                Image photo = null; string name = null; Button upload = null;
-                photo = new Image { Height = 90, Width = 101, Stretch = System.Windows.Media.Stretch.Uniform };
+                var photo = new Image { Height = 90, Width = 101, Stretch = System.Windows.Media.Stretch.Uniform };
                 // The name comes from the lookup result, then from the scan outcome or the row
                 // data, and ends as an empty string. The upload button and the picture loading
                 // later depend on this name being non-empty.
-                name = J.Or(J.Text(item, "name"), scanResult ? outcome.Name : J.Text(entry.Row, "name")) ?? "";
+                var name = J.Or(J.Text(item, "name"), scanResult ? outcome.Name : J.Text(entry.Row, "name")) ?? "";
                 var summary = new DockPanel();
                 var imageFrame = new Border { Background = Tone("FieldBg"), CornerRadius = new CornerRadius(8), Padding = new Thickness(5), Child = photo, Margin = new Thickness(0, 0, 16, 0) };
                 DockPanel.SetDock(imageFrame, Dock.Left);
@@ -114,7 +113,7 @@ namespace Aldalix
                 }
                 else if (scanResult && !string.IsNullOrEmpty(outcome.Details)) content.Children.Add(Label(outcome.Details, 13, false));
                 var actions = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
-                upload = ButtonOf("更换本账号商品图片", false);
+                var upload = ButtonOf("更换本账号商品图片", false);
                 var close = ButtonOf("关闭", true);
                 var state = new OutcomeWindow { desk = this, scanResult = scanResult, outcome = outcome, window = window, photo = photo, name = name, rows = rows, upload = upload };
                 // Export appears only for check results with a non-negative Stock.

@@ -177,11 +177,10 @@ namespace Aldalix
                         throw new Failure("密码须为 10 至 128 个字符，不能全为空白。");
                     // Registration is attempted only when the features reply has
                     // inviteRegistration set to a JSON true.
-                    object init = await api.Call("features");
-                    if (!J.Flag(init, "inviteRegistration"))
+                    object features = await api.Call("features");
+                    if (!J.Flag(features, "inviteRegistration"))
                         throw new Failure("请先更新服务器，再使用邀请码注册。");
-                    object reply = await api.Call("register", new { account, password, inviteCode = invite });
-                    object result = reply;
+                    object result = await api.Call("register", new { account, password, inviteCode = invite });
                     // The window may have closed during the awaits, so nothing further touches it.
                     if (!W.IsVisible) return;
                     // A reply without ok true or without a non-blank account is reported as an
@@ -204,8 +203,7 @@ namespace Aldalix
                     await api.Call("password", new { currentPassword = password, newPassword = replacement });
                 else
                 {
-                    object login = await api.Call("login", new { account, password });
-                    object result = login;
+                    object result = await api.Call("login", new { account, password });
                     if (!W.IsVisible) return;
                     if (!J.Flag(result, "authenticated")) throw new Failure("未登录成功。");
                     // A login that must change its password stays in this window in mode 2, with

@@ -130,9 +130,9 @@ namespace Aldalix {
         Stroke = Blue, StrokeThickness = 1.8, StrokeLineJoin = PenLineJoin.Round, HorizontalAlignment = HorizontalAlignment.Center,
         Margin = new Thickness(0, 0, 0, 16) };
       panel.Children.Add(icon);
-      var heading_text = Label(heading, 18, Ink, true); heading_text.TextAlignment = TextAlignment.Center; panel.Children.Add(heading_text);
-      var detail_text = Label(subtitle, 14); detail_text.TextAlignment = TextAlignment.Center; detail_text.TextWrapping = TextWrapping.Wrap;
-      detail_text.Margin = new Thickness(12, 9, 12, 0); panel.Children.Add(detail_text);
+      var headingText = Label(heading, 18, Ink, true); headingText.TextAlignment = TextAlignment.Center; panel.Children.Add(headingText);
+      var detailText = Label(subtitle, 14); detailText.TextAlignment = TextAlignment.Center; detailText.TextWrapping = TextWrapping.Wrap;
+      detailText.Margin = new Thickness(12, 9, 12, 0); panel.Children.Add(detailText);
       detail.Content = panel;
     }
     private void EnableTools() {
@@ -148,11 +148,9 @@ namespace Aldalix {
       loading = true; EnableTools(); ClearSelection(); directory.ItemsSource = null; accounts.Clear(); count.Text = ""; canManage = canInvite = canCreate = false; allowance.Text = "本店账号";
       Notice("正在同步本店账号…", false); Empty("正在加载账号", "请稍候");
       try {
-        var result_features = await api.Call("features");
-        object features = result_features;
+        object features = await api.Call("features");
         if (!J.Flag(features, "independentStores")) throw new Failure("请先升级服务器，再管理本店团队。");
-          var result_accounts = await api.Call("accounts");
-        object response = result_accounts;
+        object response = await api.Call("accounts");
         if (closed) return;
         foreach (object r in J.Rows(response)) {
           bool admin = J.Flag(r, "admin"), manager = J.Flag(r, "manager"); string name = J.Text(r, "account");
@@ -166,8 +164,7 @@ namespace Aldalix {
         string invitationFailure = "";
         if (J.Flag(features, "inviteRegistration")) {
           try {
-              var result_invites = await api.Call("invites");
-              object policy = result_invites;
+            object policy = await api.Call("invites");
             if (closed) return;
             canInvite = J.Flag(policy, "canInvite"); bool capped = J.Get(policy, "childLimit") != null;
             long limit = J.Num(policy, "childLimit"), used = J.Num(policy, "childCount"); canCreate = !capped || used < limit;
@@ -197,8 +194,7 @@ namespace Aldalix {
       var selectTicket = ticket;
       Empty("正在读取账本", entry.Name);
       try {
-          var result_overview = await api.Call("overview", new { account = entry.Name });
-          object response = result_overview;
+        object response = await api.Call("overview", new { account = entry.Name });
         if (closed || selectTicket != ticket) return;
         if (!string.Equals(J.Text(response, "account"), entry.Name, StringComparison.Ordinal))
           throw new InvalidOperationException("返回的账号与所选账号不一致，请刷新后重试。");
@@ -219,17 +215,16 @@ namespace Aldalix {
           records.Select(x => J.Text(x.Row, "raw"))).Save(this));
       };
       edit.Click += async (s, e) => {
-        var target = table.SelectedItem as LineItem; string entrant = SelectedName(); var oldRow = target;
+        var target = table.SelectedItem as LineItem; string entrant = SelectedName();
         if (!canManage || section != 2 || target == null || target.ScanId.Length == 0 || entrant.Length == 0) return;
         if (!await Corrections.Edit(api, this, entrant, target.ScanId)) return;
         Edited = true; int current = ++ticket;
         try {
-            var result_overview = await api.Call("overview", new { account = entrant });
-            object fresh = result_overview;
+          object fresh = await api.Call("overview", new { account = entrant });
           if (closed || current != ticket || entrant != SelectedName()) return;
           if (J.Text(fresh, "account") != entrant) throw new Failure("未能读取本店账号，请刷新。");
           snapshot = fresh; ReloadCounts(); ShowSection(2);
-          LineItem match = records.FirstOrDefault(x => x.ScanId == oldRow.ScanId);
+          LineItem match = records.FirstOrDefault(x => x.ScanId == target.ScanId);
           if (match != null && table.Items.Contains(match)) { table.SelectedItem = match; table.ScrollIntoView(match); }
           Notice("本店扫码记录已更新。");
         } catch (Exception) { if (!closed && current == ticket) { ClearSelection(); Empty("已保存，请刷新", "未能重新载入账本。"); } }
@@ -328,8 +323,7 @@ namespace Aldalix {
         if (password.Password != repeat.Password) { hint.Text = "两次输入的密码不一致。"; repeat.Focus(); return; }
         busy = true; panel.IsEnabled = false; hint.Foreground = Muted; hint.Text = "正在创建账号…";
         try {
-            var result_created = await api.Call("accounts", new { account = child, password = password.Password });
-            object response = result_created;
+          object response = await api.Call("accounts", new { account = child, password = password.Password });
           created = J.Text(response, "account");
         } catch (Exception ex) { hint.Text = ex.Message; hint.Foreground = Red; }
         finally { busy = false; panel.IsEnabled = true; password.Clear(); repeat.Clear(); }
@@ -394,17 +388,14 @@ namespace Aldalix {
         busy = true; ResetButtons(); Tell("正在同步邀请码…"); string message = ""; bool warn = false;
         try {
             if (action == "list") { canIssue = false;
-              var result_list = await api.Call("invites");
-              object response = result_list; object[] rows = J.Rows(J.Get(response, "invites")); Invite[] result = rows.Select(row => new Invite(row)).ToArray(); entries.Clear();
+              object response = await api.Call("invites"); object[] rows = J.Rows(J.Get(response, "invites")); Invite[] result = rows.Select(row => new Invite(row)).ToArray(); entries.Clear();
             canIssue = J.Flag(response, "canInvite"); if (canIssue) entries.AddRange(result); else message = "当前账号没有邀请权限。";
           } else {
-              object response;
+            object response;
             if (action == "create") { if (pending == null) pending = Guid.NewGuid().ToString("D");
-              var result_response = await api.Call("invites", new { action, requestId = pending });
-              response = result_response;
+              response = await api.Call("invites", new { action, requestId = pending });
             } else {
-              var result_response_2 = await api.Call("invites", new { action, id = selected.Id });
-              response = result_response_2;
+              response = await api.Call("invites", new { action, id = selected.Id });
             }
             Invite fresh = new Invite(response);
             if (action == "create") pending = null;
