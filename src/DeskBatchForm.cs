@@ -188,26 +188,26 @@ namespace Aldalix
             bool check = mode == "check";
             bool photo = positions != null && positions.Length > 0;
             // Statuses judged Good are the ones counted as bookable, or as matching in check mode.
-            int actionable = Enumerable.Count(statuses, good => Good(good));
+            int actionable = statuses.Count(Good);
             // With a photo, every detected position counts as a physical code, so repeated scans
             // of one code raise this above codes.Length. For example, 12 positions and 10 codes
             // give 2 duplicates.
             int physical = photo ? positions.Length : codes.Length;
             int duplicateCount = Math.Max(0, physical - codes.Length);
-            int ready = Enumerable.Count(rows, row => J.Text(row, "status") == "ready");
+            int ready = rows.Count(row => J.Text(row, "status") == "ready");
             // Recording is offered only before confirmation, outside check mode, and when at least
             // one row has status "ready".
             bool canRecord = !confirmed && !check && ready > 0;
             string title = check ? "批量核验" : confirmed ? "批量" + J.Dir(mode) + "结果" : "批量" + J.Dir(mode) + "预览";
             // Rows are grouped by status and name. Good groups come first, and since LINQ ordering
             // is stable, groups keep their first-appearance order within each half.
-            var groups = Enumerable.Select(rows, (row, index) => new { Row = row, Index = index, Status = statuses[index], Name = J.Text(row, "name") })
+            var groups = rows.Select((row, index) => new { Row = row, Index = index, Status = statuses[index], Name = J.Text(row, "name") })
                 .GroupBy(x => new { x.Status, x.Name })
                 .OrderByDescending(x => Good(x.Key.Status)).ToList();
             // A variety is the part of the name before the first " · ", so "A · 10" and "A · 20"
             // count as one, and empty names are not counted.
-            int varieties = Enumerable.Count(Enumerable.Distinct(Enumerable.Where(Enumerable.Select(rows,
-                row => J.Text(row, "name").Split(new[] { " · " }, StringSplitOptions.None)[0]), name => name.Length != 0)));
+            int varieties = rows.Select(row => J.Text(row, "name").Split(new[] { " · " }, StringSplitOptions.None)[0])
+                .Where(name => name.Length != 0).Distinct().Count();
 
             // Each size is clamped to the work area, so the window never opens larger than the
             // screen. The photo layout asks for more width.
@@ -323,8 +323,8 @@ namespace Aldalix
                 difference = Note("", "#566D82", 14, true);
                 difference.VerticalAlignment = VerticalAlignment.Center;
                 buttons.Children.Add(difference);
-                amount.TextChanged += new TextChangedEventHandler(SetDifference);
-                accept.Click += new RoutedEventHandler(RecordReady);
+                amount.TextChanged += SetDifference;
+                accept.Click += RecordReady;
             }
             else
             {
@@ -418,7 +418,7 @@ namespace Aldalix
                 {
                     // For each row in the group, every position beyond the first that shares its
                     // code counts once. A code seen at 3 positions adds 2.
-                    int duplicate = Enumerable.Sum(group, x => Math.Max(0, positions.Count(point => point.Text == codes[x.Index]) - 1));
+                    int duplicate = group.Sum(x => Math.Max(0, positions.Count(point => point.Text == codes[x.Index]) - 1));
                     if (duplicate > 0) details.Children.Add(Note("另有 " + duplicate + " 个同码位置未计入", "#BE313B", 13));
                 }
                 var codesPanel = new StackPanel();
