@@ -20,7 +20,7 @@ using ZXing;
 
 namespace Aldalix {
     sealed partial class Desk : View {
-        private async void Show(string name, int request) {
+        private async void ShowPicture(string name, int request) {
             System.Windows.Controls.Image pic = V<System.Windows.Controls.Image>("Photo");
             pic.Source = null;
             Show("PhotoHint", true);
@@ -214,14 +214,14 @@ namespace Aldalix {
                     Program.Inform(win, "请输入有效的正整数，出库不能超过库存。");
                     return;
                 }
-                if (duplicate) { bool? answer = repeated.IsChecked;
-                    if (!answer.GetValueOrDefault() || !answer.HasValue) {
+                if (duplicate) {
+                    if (repeated.IsChecked != true) {
                         Program.Inform(win, "核对实物后再勾选重复登记。");
                         return;
                     }
                 }
                 result = new Choice { Name = name, Quantity = value,
-                    Remember = remember.IsChecked.GetValueOrDefault() && remember.IsChecked.HasValue };
+                    Remember = remember.IsChecked == true };
                 win.DialogResult = true;
             };
             win.ShowDialog(); return result;
