@@ -144,25 +144,25 @@ namespace Aldalix {
     /// <summary>
     /// The frame is read in bands of 64 rows, so only one band of premultiplied BGRA is held at a
     /// time. Each band fills the full-size gray buffer and also the preview, which samples every
-    /// stride2-th pixel.
+    /// step-th pixel.
     /// </summary>
     static byte[] Grayscale(BitmapSource frame, int width, int height, int orientation, out BitmapSource preview) {
       var bgra = new FormatConvertedBitmap(frame, PixelFormats.Pbgra32, null, 0);
       var gray = new byte[width * height];
       var stride = width * 4;
       var row = new byte[stride * Math.Min(height, 64)];
-      // stride2 keeps the preview's long side at most 1440 pixels. For example, 4000x3000 gives
+      // step keeps the preview's long side at most 1440 pixels. For example, 4000x3000 gives
       // (4000+1439)/1440 = 3 and a 1334x1000 preview.
-      var stride2 = (Math.Max(width, height) + 1439) / 1440;
-      var previewWidth = (width + stride2 - 1) / stride2;
-      var previewHeight = (height + stride2 - 1) / stride2;
+      var step = (Math.Max(width, height) + 1439) / 1440;
+      var previewWidth = (width + step - 1) / step;
+      var previewHeight = (height + step - 1) / step;
       var pixels = new byte[previewWidth * previewHeight * 4];
       for(var top = 0; top < height; top += 64) {
-        var h2 = Math.Min(64, height - top);
-        bgra.CopyPixels(new System.Windows.Int32Rect(0, top, width, h2), row, stride, 0);
+        var band = Math.Min(64, height - top);
+        bgra.CopyPixels(new System.Windows.Int32Rect(0, top, width, band), row, stride, 0);
         var p = 0;
         var g = top * width;
-        while(p < stride * h2) {
+        while(p < stride * band) {
           // The weights 29/150/77 for blue/green/red add up to 256, so >>8 keeps the result in
           // 0–255. Adding 255 minus alpha composites onto white, so a fully transparent pixel
           // becomes 255.
@@ -170,11 +170,11 @@ namespace Aldalix {
           p += 4;
           g++;
         }
-        // Sampling starts at the first multiple of stride2 at or after the band's top, which keeps
+        // Sampling starts at the first multiple of step at or after the band's top, which keeps
         // the sampled rows evenly spaced across bands. With step 3 and top 64, the first sampled
         // row is 66.
-        for(var y = (top + stride2 - 1) / stride2 * stride2; y < top + h2; y += stride2) {
-          var target = y / stride2 * previewWidth * 4;
+        for(var y = (top + step - 1) / step * step; y < top + band; y += step) {
+          var target = y / step * previewWidth * 4;
           var x = 0;
           var src = (y - top) * stride;
           while(x < width) {
@@ -183,8 +183,8 @@ namespace Aldalix {
             pixels[target++] = (byte)(row[src + 1] + raise);
             pixels[target++] = (byte)(row[src + 2] + raise);
             pixels[target++] = 255;
-            x += stride2;
-            src += stride2 * 4;
+            x += step;
+            src += step * 4;
           }
         }
       }
@@ -258,12 +258,12 @@ namespace Aldalix {
       // Overlapping tiles rescan at full resolution, for codes too small to survive the reduction.
       // The tile side is two thirds of the long side, clamped to 360–1180.
       var side = Math.Min(1180, Math.Max(360, longSide * 2 / 3));
-      var screenWidth = Math.Min(width, side);
-      var screenHeight = Math.Min(height, side);
-      if(screenWidth < width || screenHeight < height)
-        foreach(var top in Positions(height, screenHeight))
-          foreach(var left in Positions(width, screenWidth))
-            reader.Region(pixels, width, height, left, top, screenWidth, screenHeight);
+      var tileWidth = Math.Min(width, side);
+      var tileHeight = Math.Min(height, side);
+      if(tileWidth < width || tileHeight < height)
+        foreach(var top in Positions(height, tileHeight))
+          foreach(var left in Positions(width, tileWidth))
+            reader.Region(pixels, width, height, left, top, tileWidth, tileHeight);
       return reader.Anchors(width, height);
     }
 

@@ -87,27 +87,27 @@ internal sealed class Customers : View {
         T("Total").Text = "正在同步…";
         T("Message").Text = "正在读取客户档案…";
         try {
-            object input = await api.Call("receipts");
+            object receipts = await api.Call("receipts");
             // Each await is followed by a closed check, so no further call or UI update is made
             // after the window closes; the finally block still runs.
             if (closed) return;
-            object own = await api.Call("history");
+            object history = await api.Call("history");
             if (closed) return;
             object customers = await api.Call("customers");
             if (closed) return;
-            this.movements = J.Rows(own).Select(x => new Desk.Entry { Row = x }).ToArray();
+            movements = J.Rows(history).Select(x => new Desk.Entry { Row = x }).ToArray();
             // Only rows whose Direction is "入库" count as a customer's items; a lookup yields an
             // empty sequence for a missing key, so customers without rows get empty arrays.
-            var input2 = movements.Where(x => x.Direction == "入库").ToLookup(x => x.CustomerId);
-            var byCustomer = J.Rows(J.Get(input, "receipts")).ToLookup(x => J.Text(x, "customerId"));
+            var inbound = movements.Where(x => x.Direction == "入库").ToLookup(x => x.CustomerId);
+            var byCustomer = J.Rows(J.Get(receipts, "receipts")).ToLookup(x => J.Text(x, "customerId"));
             all = J.Rows(J.Get(customers, "customers")).Select(x => {
                 string id = J.Text(x, "id");
-                Desk.Entry[] items = input2[id].ToArray();
+                Desk.Entry[] items = inbound[id].ToArray();
                 var byOrder = items.ToLookup(m => m.ReceiptId);
                 // Labels count down from the receipt total in server order, so three receipts are
                 // labelled 3, 2, 1.
                 int number = byCustomer[id].Count();
-                Delivery[] times = byCustomer[id].Select(r => {
+                Delivery[] deliveries = byCustomer[id].Select(r => {
                     string receipt = J.Text(r, "receiptId");
                     Desk.Entry[] rows = byOrder[receipt].ToArray();
                     string text = J.Text(r, "receiptTime");
@@ -118,7 +118,7 @@ internal sealed class Customers : View {
                     // length is shown whole.
                     return new Delivery { Id = receipt, Time = text, Open = open, Rows = rows, Label = "第 " + number-- + " 单    " + (open ? "进行中" : "已结束") + "    " + (clock.Length == 19 ? clock.Substring(5) : clock) };
                 }).ToArray();
-                return new Profile { Id = id, Name = J.Text(x, "name"), Created = J.Time(J.Text(x, "createdAt")), Items = items, Orders = times };
+                return new Profile { Id = id, Name = J.Text(x, "name"), Created = J.Time(J.Text(x, "createdAt")), Items = items, Orders = deliveries };
             }).OrderByDescending(x => x.Orders.Length > 0 ? x.Orders[0].Time : "", StringComparer.Ordinal).ToArray();
             Filter(preferred);
             F("Query").Focus();
@@ -154,11 +154,11 @@ internal sealed class Customers : View {
         T("Customer").ToolTip = T("Customer").Text;
         T("Created").Text = selected == null ? "" : "客户建档    " + selected.Created + "    北京时间";
         B("Receive").IsEnabled = selected != null;
-        Desk.Entry[] times = selected == null ? new Desk.Entry[0] : selected.Items;
+        Desk.Entry[] items = selected == null ? new Desk.Entry[0] : selected.Items;
         Delivery[] receipts = selected == null ? new Delivery[0] : selected.Orders;
         // The first entry is a built-in "all receipts" Delivery with a null Id that holds all of
         // the customer's items; the real receipts follow it.
-        orders.ItemsSource = new[] { new Delivery { Label = "全部入库单    ·    " + receipts.Length + " 单", Rows = times } }.Concat(receipts).ToArray();
+        orders.ItemsSource = new[] { new Delivery { Label = "全部入库单    ·    " + receipts.Length + " 单", Rows = items } }.Concat(receipts).ToArray();
         // The first real receipt is preselected when there is one; with none, the combo stays on
         // the built-in entry and is disabled.
         orders.SelectedIndex = receipts.Length > 0 ? 1 : 0;
@@ -170,17 +170,17 @@ internal sealed class Customers : View {
 
     private void SelectOrder() {
         Delivery current = orders.SelectedItem as Delivery;
-        Desk.Entry[] times = current == null ? new Desk.Entry[0] : current.Rows;
-        rows.ItemsSource = times;
-        B("Export").IsEnabled = times.Length > 0;
+        Desk.Entry[] items = current == null ? new Desk.Entry[0] : current.Rows;
+        rows.ItemsSource = items;
+        B("Export").IsEnabled = items.Length > 0;
         Show("Resume", current != null && current.Open);
-        Show("Message", times.Length == 0);
+        Show("Message", items.Length == 0);
         // Checked in order: an open receipt, a closed real receipt (non-null Id), the built-in
         // entry with a customer selected, no customers at all, and finally no selection. The text
         // is visible only when the grid is empty.
         T("Message").Text = current != null && current.Open ? "这张入库单还没有商品，点击「继续入库」开始扫码。" : current != null && current.Id != null ? "这张入库单已结束，没有登记商品。" : directory.SelectedItem != null ? "本账号还没有这位客户的入库记录" : all.Length == 0 ? "点击右上角「选择或新建客户」建立档案" : "请在左侧选择客户";
         // Distinct item names count as specs, and the summed Count gives the piece total.
-        T("Total").Text = (current != null && current.Id != null ? "建单时间    " + J.Time(current.Time) : "全部来货") + "    ·    " + times.Select(x => x.Name).Distinct().Count() + " 种规格    ·    " + times.Sum(x => x.Count) + " 件";
+        T("Total").Text = (current != null && current.Id != null ? "建单时间    " + J.Time(current.Time) : "全部来货") + "    ·    " + items.Select(x => x.Name).Distinct().Count() + " 种规格    ·    " + items.Sum(x => x.Count) + " 件";
     }
 
     private void Layout(object sender, SizeChangedEventArgs args) {

@@ -324,8 +324,8 @@ namespace Aldalix
             // Values follow the order of `fields`: with the outbound direction (index 1) the row
             // ID becomes DEMO-OUT-01 and the direction value becomes "out"; the quantity is always
             // 2.
-            var out_ = direction.SelectedIndex == 1;
-            return new object[] { out_ ? "DEMO-OUT-01" : "DEMO-IN-01", "DEMO-WH", "DEMO-SKU", "整条", out_ ? "out" : "in", 2 };
+            var outbound = direction.SelectedIndex == 1;
+            return new object[] { outbound ? "DEMO-OUT-01" : "DEMO-IN-01", "DEMO-WH", "DEMO-SKU", "整条", outbound ? "out" : "in", 2 };
         }
 
         /// <summary>

@@ -298,12 +298,12 @@ namespace Aldalix
                             throw new Failure("已有同名快捷方式或更高版本，已停止更新。");
                     }
                 }
-                object name = shell.GetType().InvokeMember("CreateShortcut", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { stage });
-                shell.GetType().InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, name, new object[] { dest });
-                shell.GetType().InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, name, new object[] { Path.GetDirectoryName(dest) });
-                shell.GetType().InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, name, new object[] { dest + ",0" });
-                shell.GetType().InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, name, new object[] { "GARMEVEX · 扫码溯源 " + version });
-                shell.GetType().InvokeMember("Save", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.InvokeMethod, null, name, null);
+                object staged = shell.GetType().InvokeMember("CreateShortcut", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { stage });
+                shell.GetType().InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, staged, new object[] { dest });
+                shell.GetType().InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, staged, new object[] { Path.GetDirectoryName(dest) });
+                shell.GetType().InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, staged, new object[] { dest + ",0" });
+                shell.GetType().InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, staged, new object[] { "GARMEVEX · 扫码溯源 " + version });
+                shell.GetType().InvokeMember("Save", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.InvokeMethod, null, staged, null);
                 // Reopens the saved staging link and compares its target with dest, so a save that
                 // did not take effect is caught before the real link is touched.
                 if (!Same((string)shell.GetType().InvokeMember("TargetPath",
@@ -408,8 +408,8 @@ namespace Aldalix
                 Directory.CreateDirectory(Path.GetDirectoryName(dest));
                 Normal(Path.GetDirectoryName(dest));
                 // Verification reads up to 64 MB; keep it off the UI thread.
-                bool all = await Task.Run(() => Cached(dest, version, size, hash, signature), cancel);
-                if (!all)
+                bool cached = await Task.Run(() => Cached(dest, version, size, hash, signature), cancel);
+                if (!cached)
                 {
                     // The temporary file sits next to dest, so the Replace or Move below stays on
                     // one volume.
