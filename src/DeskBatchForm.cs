@@ -434,15 +434,15 @@ namespace Aldalix
                     codesPanel.Children.Add(line);
                     detailRows.Add(item.Index, line);
                 }
-                var ex = new Expander
+                var expander = new Expander
                 {
                     Header = "编号、扫码时间与地点", Content = codesPanel, Foreground = Color("#566D82"),
                     FontSize = 13, Margin = new Thickness(0, 4, 0, 0)
                 };
-                details.Children.Add(ex);
+                details.Children.Add(expander);
                 // Every row in the group maps to the same expander, so a handler can open the
                 // right group from a marker's row index.
-                foreach (var item in group) lookup.Add(item.Index, ex);
+                foreach (var item in group) lookup.Add(item.Index, expander);
                 list.Children.Add(new Border
                 {
                     BorderBrush = Color("#DFE7EF"), BorderThickness = new Thickness(0, 1, 0, 0),
